@@ -83,7 +83,7 @@ namespace TSTerrainGenerator.Core
                     if (val < mapMin) mapMin = val;
                     if (val > mapMax) mapMax = val;
 
-                    if (hasOverlap && overlay!.ManualWaterMask![x, z] == (byte)TerrainPaintOverlay.WaterBrushType.ForceDry)
+                    if (hasOverlap && overlay!.ManualWaterMask![x, z] == TerrainPaintOverlay.WaterMaskErase)
                         result.ForcedDry[x, z] = true;
                 }
             }
@@ -1856,7 +1856,7 @@ namespace TSTerrainGenerator.Core
                 {
                     byte type = mask[x, z];
                     // Force-dry clears any water placed earlier and restores the pre-water height.
-                    if (type == (byte)TerrainPaintOverlay.WaterBrushType.ForceDry)
+                    if (type == TerrainPaintOverlay.WaterMaskErase)
                     {
                         hydro.ForcedDry[x, z] = true;
                         hydro.IsWater[x, z] = false;
@@ -1884,7 +1884,7 @@ namespace TSTerrainGenerator.Core
                 {
                     // Each unvisited painted lake cell starts a 4-connected BFS that collects its
                     // whole component.
-                    if (mask[x, z] == (byte)TerrainPaintOverlay.WaterBrushType.LakeBasin && !components[x, z])
+                    if (mask[x, z] == TerrainPaintOverlay.WaterMaskLake && !components[x, z])
                     {
                         compCells.Clear();
                         compHeights.Clear();
@@ -1918,13 +1918,13 @@ namespace TSTerrainGenerator.Core
                                     // Existing water next to the component, other than painted
                                     // lake, limits the level so the painted lake does not sit
                                     // above water it touches.
-                                    if (hydro.IsWater[nx, nz] && mask[nx, nz] != (byte)TerrainPaintOverlay.WaterBrushType.LakeBasin)
+                                    if (hydro.IsWater[nx, nz] && mask[nx, nz] != TerrainPaintOverlay.WaterMaskLake)
                                     {
                                         int nStep = Math.Max(0, (int)Math.Round(hydro.StepFloat[nx, nz]));
                                         if (nStep < minAdjWater) minAdjWater = nStep;
                                     }
 
-                                    if (!components[nx, nz] && mask[nx, nz] == (byte)TerrainPaintOverlay.WaterBrushType.LakeBasin)
+                                    if (!components[nx, nz] && mask[nx, nz] == TerrainPaintOverlay.WaterMaskLake)
                                     {
                                         components[nx, nz] = true;
                                         cellQueue.Enqueue(new GridPt(nx, nz));
@@ -1977,8 +1977,8 @@ namespace TSTerrainGenerator.Core
                     byte type = mask[x, z];
                     // River and stream cells form one component when they touch, and a component
                     // containing any river cell is carved deeper.
-                    if ((type == (byte)TerrainPaintOverlay.WaterBrushType.River ||
-                         type == (byte)TerrainPaintOverlay.WaterBrushType.Stream) && !rsComponents[x, z])
+                    if ((type == TerrainPaintOverlay.WaterMaskRiver ||
+                         type == TerrainPaintOverlay.WaterMaskStream) && !rsComponents[x, z])
                     {
                         compCells.Clear();
                         compHeights.Clear();
@@ -1996,10 +1996,10 @@ namespace TSTerrainGenerator.Core
                             compCells.Add(pt);
 
                             byte currType = mask[pt.X, pt.Z];
-                            if (currType == (byte)TerrainPaintOverlay.WaterBrushType.River) hasAnyRiver = true;
+                            if (currType == TerrainPaintOverlay.WaterMaskRiver) hasAnyRiver = true;
 
                             // River cells are carved 1.5 below ground and stream cells 1.0.
-                            float bump = currType == (byte)TerrainPaintOverlay.WaterBrushType.River ? 1.5f : 1f;
+                            float bump = currType == TerrainPaintOverlay.WaterMaskRiver ? 1.5f : 1f;
                             compHeights.Add(Math.Max(0f, origStepFloat[pt.X, pt.Z] - bump));
 
                             for (int k = 0; k < 4; k++)
@@ -2009,8 +2009,8 @@ namespace TSTerrainGenerator.Core
                                 if ((uint)nx < (uint)w && (uint)nz < (uint)d)
                                 {
                                     byte nType = mask[nx, nz];
-                                    bool isRs = nType == (byte)TerrainPaintOverlay.WaterBrushType.River ||
-                                                nType == (byte)TerrainPaintOverlay.WaterBrushType.Stream;
+                                    bool isRs = nType == TerrainPaintOverlay.WaterMaskRiver ||
+                                                nType == TerrainPaintOverlay.WaterMaskStream;
 
                                     // Edge Outlet: Neighbor is NOT part of this river/stream, BUT is already an existing water body
                                     if (!isRs && hydro.IsWater[nx, nz])
@@ -2113,7 +2113,7 @@ namespace TSTerrainGenerator.Core
                         {
                             var pt = compCells[i];
                             int step = Math.Clamp(distA[pt.X, pt.Z], 0, finalSpan - 1);
-                            float b = mask[pt.X, pt.Z] == (byte)TerrainPaintOverlay.WaterBrushType.River ? 1.5f : 1f;
+                            float b = mask[pt.X, pt.Z] == TerrainPaintOverlay.WaterMaskRiver ? 1.5f : 1f;
                             float c = Math.Max(0f, origStepFloat[pt.X, pt.Z] - b);
                             if (c < depthToSurface[step]) depthToSurface[step] = c;
                         }
@@ -2150,7 +2150,7 @@ namespace TSTerrainGenerator.Core
                             // Every cell takes the step of its distance index, so cells side by
                             // side at the same distance share one surface.
                             int targetStep = steps[step];
-                            var kind = mask[pt.X, pt.Z] == (byte)TerrainPaintOverlay.WaterBrushType.River
+                            var kind = mask[pt.X, pt.Z] == TerrainPaintOverlay.WaterMaskRiver
                                 ? WaterBodyKind.River
                                 : WaterBodyKind.Stream;
 

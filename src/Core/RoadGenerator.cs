@@ -76,7 +76,7 @@ public static class RoadGenerator
             return result;
         }
 
-        bool autoLayout = settings.AutoRoadLayout != AutoRoadLayout.None;
+        bool autoLayout = settings.AutoRoadLayout != AutoRoadLayout.Disabled;
         bool hasManualEdits = overlay != null && overlay.HasRoadEdits;
         if (!autoLayout && !hasManualEdits)
         {

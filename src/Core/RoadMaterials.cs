@@ -49,8 +49,7 @@ public sealed class RoadTileDef
             : 0.25f;
         PreviewColor = previewColor;
         // Built once in the constructor. It shares the guid, names, weight and colour, is tagged
-        // AncientRuins, uses zero category bias and weather affinity 1, and passes false as the
-        // last flag.
+        // AncientRuins, spans the whole elevation range 0..1, and passes false as the last flag.
         AsSurfaceTileDef = new SurfaceTile2x2Def(
             guid,
             assetName,
@@ -58,8 +57,8 @@ public sealed class RoadTileDef
             displayNameRu,
             BiomeId.AncientRuins,
             weight,
-            categoryBias: 0f,
-            weatherAffinity: 1f,
+            minElevationNorm: 0f,
+            maxElevationNorm: 1f,
             previewColor,
             false);
     }
