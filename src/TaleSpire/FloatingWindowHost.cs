@@ -11,6 +11,7 @@
 using System;
 using System.Reflection;
 using BepInEx.Logging;
+using Bounce.Singletons;
 using HarmonyLib;
 using TSTerrainGenerator.Core;
 using TSTerrainGenerator.UI;
@@ -612,7 +613,7 @@ namespace TSTerrainGenerator.TaleSpire
         /// </summary>
         private void handleModalSettingsMutated()
         {
-            _panelView?.SyncFromExternalSettings(forceUIRefresh: true);
+            _panelView?.SyncFromExternalSettings(true);
         }
 
         private void handleModalPaintOverlayMutated()
@@ -634,7 +635,8 @@ namespace TSTerrainGenerator.TaleSpire
                 return;
             }
 
-            _panelView.GenerateTerrainOnBoard(out var statusMsg, out var barColor);
+            bool ok = _panelView.GenerateTerrainOnBoard(out var statusMsg);
+            Color barColor = ok ? UiTheme.Emerald : UiTheme.Amber;
             // The panel's outcome message and bar color are mirrored in the modal's status line.
             _expandedModalView?.SetStatus(statusMsg, barColor);
         }

@@ -425,6 +425,11 @@ namespace TSTerrainGenerator.UI
         }
 
         /// <summary>
+        /// The host's hide notification: flushes a pending throttled rebuild before the window goes inactive.
+        /// </summary>
+        public void OnModalHidden() => OnDisable();
+
+        /// <summary>
         /// Update stops running on a disabled component, so a pending throttled rebuild is flushed
         /// here rather than being left for a later frame.
         /// </summary>
@@ -674,7 +679,7 @@ namespace TSTerrainGenerator.UI
             }
             else
             {
-                Loc.Current = Loc.IsEn ? UiLanguage.Ru : UiLanguage.En;
+                Loc.Current = Loc.IsEn ? UiLanguage.Russian : UiLanguage.English;
                 if (_settings != null) _settings.Language = Loc.Current;
                 RebuildForLanguageChange();
             }
@@ -1120,7 +1125,7 @@ namespace TSTerrainGenerator.UI
 
             // The radius slider snaps to 0.5 and its callback applies the same rounding and 1–16
             // clamp as SetBrushRadius, so keyboard and slider values agree.
-            _radiusSlider = UiFactory.CreateLabeledSlider(card, Loc.Tr("Brush Radius", "Радиус кисти"), 1f, 16f, _brushRadiusCells, wholeNumbers: false, formatValue: v => FormatRadiusLabel(Mathf.Round(v * 2f) * 0.5f), onValueChanged: v =>
+            _radiusSlider = UiFactory.CreateLabeledSlider(card, Loc.Tr("Brush Radius", "Радиус кисти"), 1f, 16f, _brushRadiusCells, wholeNumbers: false, formatter: v => FormatRadiusLabel(Mathf.Round(v * 2f) * 0.5f), onValue: v =>
             {
                 if (_suppressCallbacks) return;
                 _brushRadiusCells = Mathf.Clamp(Mathf.Round(v * 2f) * 0.5f, 1f, 16f);
@@ -1130,7 +1135,7 @@ namespace TSTerrainGenerator.UI
 
             // Strength is stored clamped to 0.1–1; it takes effect with the next brush application
             // and needs no preview update.
-            _strengthSlider = UiFactory.CreateLabeledSlider(card, Loc.Tr("Strength / Falloff", "Сила / Мягкость"), 0.1f, 1f, _brushStrength01, wholeNumbers: false, formatValue: v => $"{Mathf.RoundToInt(v * 100f)}%", onValueChanged: v =>
+            _strengthSlider = UiFactory.CreateLabeledSlider(card, Loc.Tr("Strength / Falloff", "Сила / Мягкость"), 0.1f, 1f, _brushStrength01, wholeNumbers: false, formatter: v => $"{Mathf.RoundToInt(v * 100f)}%", onValue: v =>
             {
                 if (_suppressCallbacks) return;
                 _brushStrength01 = Mathf.Clamp(v, 0.1f, 1f);
@@ -1419,7 +1424,7 @@ namespace TSTerrainGenerator.UI
                 _selectedPaintBiome,
                 _flattenTargetNorm01,
                 baseHeights,
-                pushUndo: true,
+                skipStartPoint: true,
                 _activeWaterType,
                 _lakeTargetStep,
                 _selectedPropCategory);
@@ -1503,7 +1508,7 @@ namespace TSTerrainGenerator.UI
         private void HandleClearHeightsClicked()
         {
             if (_paintOverlay == null || !_paintOverlay.HasHeightEdits) return;
-            _paintOverlay.ClearHeights(undoableFirst: true);
+            _paintOverlay.ClearHeights(recordUndo: true);
             RequestOverlayRebuild(true);
             SetStatus(Loc.Tr("Manual height layer cleared.", "Ручной слой высот сброшен."), UiTheme.Gold);
         }
@@ -1511,7 +1516,7 @@ namespace TSTerrainGenerator.UI
         private void HandleClearBiomesClicked()
         {
             if (_paintOverlay == null || !_paintOverlay.HasBiomeEdits) return;
-            _paintOverlay.ClearBiomes(undoableFirst: true);
+            _paintOverlay.ClearBiomes(recordUndo: true);
             RequestOverlayRebuild(true);
             SetStatus(Loc.Tr("Manual biome layer cleared.", "Ручной слой биомов сброшен."), UiTheme.Gold);
         }
@@ -1519,7 +1524,7 @@ namespace TSTerrainGenerator.UI
         private void HandleClearWaterClicked()
         {
             if (_paintOverlay == null || !_paintOverlay.HasWaterEdits) return;
-            _paintOverlay.ClearWater(undoableFirst: true);
+            _paintOverlay.ClearWater(recordUndo: true);
             RequestOverlayRebuild(true);
             SetStatus(Loc.Tr("Manual water layer cleared.", "Ручной слой воды сброшен."), UiTheme.Gold);
         }
@@ -1527,7 +1532,7 @@ namespace TSTerrainGenerator.UI
         private void HandleClearRoadsClicked()
         {
             if (_paintOverlay == null || !_paintOverlay.HasRoadEdits) return;
-            _paintOverlay.ClearRoads(undoableFirst: true);
+            _paintOverlay.ClearRoads(recordUndo: true);
             RequestOverlayRebuild(true);
             SetStatus(Loc.Tr("Manual road layer cleared.", "Ручной слой дорог сброшен."), UiTheme.Gold);
         }
@@ -1535,7 +1540,7 @@ namespace TSTerrainGenerator.UI
         private void HandleClearPropsClicked()
         {
             if (_paintOverlay == null || !_paintOverlay.HasPropEdits) return;
-            _paintOverlay.ClearProps(undoableFirst: true);
+            _paintOverlay.ClearProps(recordUndo: true);
             RequestOverlayRebuild(true);
             SetStatus(Loc.Tr("Manual props layer cleared.", "Ручной слой деталей сброшен."), UiTheme.Gold);
         }
@@ -1543,7 +1548,7 @@ namespace TSTerrainGenerator.UI
         private void HandleClearAllClicked()
         {
             if (_paintOverlay == null || !_paintOverlay.HasAnyEdits) return;
-            _paintOverlay.ClearAll(undoableFirst: true);
+            _paintOverlay.ClearAll(recordUndo: true);
             RequestOverlayRebuild(true);
             SetStatus(Loc.Tr("All manual brush edits cleared.", "Все ручные правки кисти сброшены."), UiTheme.Gold);
         }

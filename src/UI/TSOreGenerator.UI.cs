@@ -95,9 +95,10 @@ namespace TSTerrainGenerator.UI
         /// Reuses an Image already on the object, so a second call only recolours it. Passing
         /// raycastTarget false lets clicks pass through to what lies beneath.
         /// </summary>
-        public static Image AddBackground(GameObject go, Color color, bool raycastTarget = true)
+        public static Image AddBackground(GameObject go, Color color, bool raycastTarget = true, bool useSliced = false)
         {
             var img = go.GetComponent<Image>() ?? go.AddComponent<Image>();
+            if (useSliced) img.type = Image.Type.Sliced;
             img.color = color;
             img.raycastTarget = raycastTarget;
             return img;
@@ -153,16 +154,16 @@ namespace TSTerrainGenerator.UI
         /// becomes zero.
         /// </summary>
         public static HorizontalLayoutGroup AddHorizontalLayout(GameObject go, float spacing = 4f, RectOffset padding = null,
-            TextAnchor alignment = TextAnchor.MiddleLeft, bool expandWidth = false, bool expandHeight = false)
+            TextAnchor childAlignment = TextAnchor.MiddleLeft, bool childForceExpandWidth = false, bool childForceExpandHeight = false, bool childControlWidth = true)
         {
             var layout = go.GetComponent<HorizontalLayoutGroup>() ?? go.AddComponent<HorizontalLayoutGroup>();
             layout.spacing = spacing;
             layout.padding = padding ?? new RectOffset(0, 0, 0, 0);
-            layout.childAlignment = alignment;
-            layout.childControlWidth = true;
+            layout.childAlignment = childAlignment;
+            layout.childControlWidth = childControlWidth;
             layout.childControlHeight = true;
-            layout.childForceExpandWidth = expandWidth;
-            layout.childForceExpandHeight = expandHeight;
+            layout.childForceExpandWidth = childForceExpandWidth;
+            layout.childForceExpandHeight = childForceExpandHeight;
             return layout;
         }
 
@@ -171,16 +172,16 @@ namespace TSTerrainGenerator.UI
         /// width unless expandWidth is false.
         /// </summary>
         public static VerticalLayoutGroup AddVerticalLayout(GameObject go, float spacing = 4f, RectOffset padding = null,
-            TextAnchor alignment = TextAnchor.UpperLeft, bool expandWidth = true, bool expandHeight = false)
+            TextAnchor childAlignment = TextAnchor.UpperLeft, bool childForceExpandWidth = true, bool childForceExpandHeight = false, bool childControlWidth = true)
         {
             var layout = go.GetComponent<VerticalLayoutGroup>() ?? go.AddComponent<VerticalLayoutGroup>();
             layout.spacing = spacing;
             layout.padding = padding ?? new RectOffset(0, 0, 0, 0);
-            layout.childAlignment = alignment;
-            layout.childControlWidth = true;
+            layout.childAlignment = childAlignment;
+            layout.childControlWidth = childControlWidth;
             layout.childControlHeight = true;
-            layout.childForceExpandWidth = expandWidth;
-            layout.childForceExpandHeight = expandHeight;
+            layout.childForceExpandWidth = childForceExpandWidth;
+            layout.childForceExpandHeight = childForceExpandHeight;
             return layout;
         }
 
@@ -189,15 +190,15 @@ namespace TSTerrainGenerator.UI
         /// rect. With wrap off, it stays on one line and is trimmed with an ellipsis. A null text
         /// becomes empty.
         /// </summary>
-        public static TextMeshProUGUI CreateLabel(Transform parent, string text, float fontSize, Color color,
-            bool bold = false, TextAlignmentOptions alignment = TextAlignmentOptions.Left, bool wrap = true, string name = "Label")
+        public static TextMeshProUGUI CreateLabel(Transform parent, string text, float size, Color color,
+            bool bold = false, TextAlignmentOptions alignment = TextAlignmentOptions.Left, bool wrap = true, string name = "Label", string styleCategory = null)
         {
             var go = CreateRect(name, parent).gameObject;
             var tmp = go.AddComponent<TextMeshProUGUI>();
             // Use bold variant for headers/labels; regular variant otherwise.
             tmp.font = bold ? UiTheme.BoldFont : UiTheme.RegularFont;
             tmp.text = text ?? string.Empty;
-            tmp.fontSize = fontSize;
+            tmp.fontSize = size;
             tmp.color = color;
             tmp.alignment = alignment;
             tmp.textWrappingMode = wrap ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
@@ -213,7 +214,7 @@ namespace TSTerrainGenerator.UI
         /// in a StyledButton.
         /// </summary>
         public static StyledButton CreateButton(Transform parent, string text, Color backgroundColor, Color textColor,
-            float fontSize, Action onClick, bool bold = false, TextAlignmentOptions alignment = TextAlignmentOptions.Center,
+            float fontSize, Action onClick, bool bold = false, TextAlignmentOptions textAlignment = TextAlignmentOptions.Center,
             string name = "Button")
         {
             var rootRect = CreateRect(name, parent);
@@ -233,7 +234,7 @@ namespace TSTerrainGenerator.UI
             button.navigation = nav;
             // A null onClick gives a button that only shows hover and press tints.
             if (onClick != null) button.onClick.AddListener(() => onClick());
-            var label = CreateLabel(rootRect, text, fontSize, textColor, bold, alignment, wrap: false, name: "Text");
+            var label = CreateLabel(rootRect, text, fontSize, textColor, bold, textAlignment, wrap: false, name: "Text");
             // Insets the text 5 px at the sides and 1 px top and bottom; with wrapping off, long
             // captions end in an ellipsis.
             Stretch(label.rectTransform, 5f, 1f, 5f, 1f);
@@ -241,8 +242,9 @@ namespace TSTerrainGenerator.UI
         }
 
         /// <summary>Applies base / hover / pressed / disabled colors + smooth transition to a Button.</summary>
-        public static void ApplyButtonColor(Button btn, Color baseColor, bool forceInstant = false)
+        public static void ApplyButtonColor(Button btn, Color baseColor, bool forceInstant = false, bool animate = true)
         {
+            forceInstant |= !animate;
             // A null button is ignored.
             if (btn == null) return;
 
@@ -302,16 +304,16 @@ namespace TSTerrainGenerator.UI
         /// created before the slider host and the plus button after it.
         /// </summary>
         public static LabeledSliderControl CreateLabeledSlider(Transform parent, string title, float minValue, float maxValue,
-            float initialValue, bool wholeNumbers, Func<float, string> formatValue, Action<float> onValueChanged, float stepSize = 0f)
+            float initialValue, bool wholeNumbers, Func<float, string> formatter, Action<float> onValue, float snapStep = 0f)
         {
             var rootRect = CreateRect("SliderRow", parent);
             // Two-row layout: title+value on top, then [−] [── track ──] [+] below.
-            AddVerticalLayout(rootRect.gameObject, spacing: 2f, padding: new RectOffset(0, 0, 1, 2), alignment: TextAnchor.UpperLeft, expandWidth: true);
+            AddVerticalLayout(rootRect.gameObject, spacing: 2f, padding: new RectOffset(0, 0, 1, 2), childAlignment: TextAnchor.UpperLeft, childForceExpandWidth: true);
             FixHeight(rootRect.gameObject, 36f);
 
             // ── Top row: label + value ────────────────────────────────────
             var headerRow = CreateRect("Header", rootRect);
-            AddHorizontalLayout(headerRow.gameObject, spacing: 4f, alignment: TextAnchor.MiddleLeft);
+            AddHorizontalLayout(headerRow.gameObject, spacing: 4f, childAlignment: TextAnchor.MiddleLeft);
             FixHeight(headerRow.gameObject, 16f);
 
             var titleLabel = CreateLabel(headerRow, title, 11.5f, UiTheme.TextSecondary, false, TextAlignmentOptions.Left, false, "Title");
@@ -319,7 +321,7 @@ namespace TSTerrainGenerator.UI
 
             // Without a formatter, "0.##" drops trailing zeros: 2.5 shows "2.5", 3 shows "3" and
             // 1.237 shows "1.24".
-            string valueText = formatValue != null ? formatValue(initialValue) : initialValue.ToString("0.##");
+            string valueText = formatter != null ? formatter(initialValue) : initialValue.ToString("0.##");
             var valLbl = CreateLabel(headerRow, valueText, 11.5f, UiTheme.Gold, bold: true, TextAlignmentOptions.Right, false, "Value");
             // The value label takes 86 to 112 px and no flexible width, so the title absorbs the
             // rest of the row.
@@ -328,16 +330,16 @@ namespace TSTerrainGenerator.UI
             // ── Bottom row: [−] [slider] [+] ──────────────────────────────
             // Track row holds: −  |  Slider (flex)  |  +
             var trackRow = CreateRect("TrackRow", rootRect);
-            AddHorizontalLayout(trackRow.gameObject, spacing: 4f, alignment: TextAnchor.MiddleCenter);
+            AddHorizontalLayout(trackRow.gameObject, spacing: 4f, childAlignment: TextAnchor.MiddleCenter);
             FixHeight(trackRow.gameObject, 16f);
 
             // Nudge step: explicit StepSize wins; otherwise default sensibly for whole vs. continuous.
-            float nudgeStep = stepSize > 0f ? stepSize : (wholeNumbers ? 1f : Mathf.Max(0.01f, (maxValue - minValue) * 0.02f));
+            float nudgeStep = snapStep > 0f ? snapStep : (wholeNumbers ? 1f : Mathf.Max(0.01f, (maxValue - minValue) * 0.02f));
 
             Slider slider = null; // forward-declare so the lambdas can capture
             // The handler checks for null because the slider is assigned later. Each press clamps
             // to the range and assigns value, which fires onValueChanged. Example: with no
-            // stepSize on a continuous 0–50 range, the step is max(0.01, 50 × 0.02) = 1; on 0–0.3
+            // snapStep on a continuous 0–50 range, the step is max(0.01, 50 × 0.02) = 1; on 0–0.3
             // it is max(0.01, 0.006) = 0.01.
             var decrBtn = CreateButton(trackRow, "−", UiTheme.BtnSubtle, UiTheme.TextSecondary, 11f,
                 () => { if (slider != null) slider.value = Mathf.Clamp(slider.value - nudgeStep, slider.minValue, slider.maxValue); },
@@ -412,9 +414,9 @@ namespace TSTerrainGenerator.UI
             // value.
             slider.onValueChanged.AddListener(v =>
             {
-                if (formatValue != null) valLbl.text = formatValue(v);
+                if (formatter != null) valLbl.text = formatter(v);
                 else valLbl.text = v.ToString("0.##");
-                onValueChanged?.Invoke(v);
+                onValue?.Invoke(v);
             });
 
             return new LabeledSliderControl { Root = rootRect.gameObject, TitleLabel = titleLabel, ValueLabel = valLbl, Slider = slider };
@@ -563,7 +565,7 @@ namespace TSTerrainGenerator.UI
             AddBackground(rect.gameObject, bgColor ?? UiTheme.CardBg, raycastTarget: false);
             AddBorder(rect.gameObject, UiTheme.BorderSubtle, 1f);
             AddVerticalLayout(rect.gameObject, spacing, padding ?? new RectOffset(8, 8, 6, 6),
-                TextAnchor.UpperLeft, expandWidth: true, expandHeight: false);
+                TextAnchor.UpperLeft, childForceExpandWidth: true, childForceExpandHeight: false);
             return rect;
         }
     }

@@ -2635,7 +2635,7 @@ public sealed class TerrainGeneratorPanelView : MonoBehaviour
     private void HandleQuickResetBrushEditsClicked()
     {
         if (_paintOverlay == null || !_paintOverlay.HasAnyEdits) return;
-        _paintOverlay.ClearAll(resetToolMode: true);
+        _paintOverlay.ClearAll(recordUndo: true);
         SyncBrushBadge();
         RebuildTerrainAndPreviewImmediate();
         SetStatus(Loc.Tr("Manual brush edits cleared.", "Ручные правки кисти сброшены."), UiTheme.Gold);
