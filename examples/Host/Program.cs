@@ -1,0 +1,191 @@
+/*
+ * Host example: does the game's part around the plug-in and no more. It loads the plug-in through
+ * the BepInEx stand-in, then applies one input event per line from standard input and prints what
+ * a user would see. Commands (a label is any part of a control's text, case-insensitive):
+ *   login | board <name> | leave | frames <n> | tab
+ *   click <label> | slider <label> = <value> | toggle <label> | input <label> = <text>
+ *   key [ctrl+][shift+]<KeyCode> | map press|drag|release <gx> <gz>
+ *   print status|board|clipboard|hand|login|text <substring>
+ */
+using System;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Logging;
+using Runtime.Scripts;
+using TMPro;
+using TSTerrainGenerator.TaleSpire;
+using TSTerrainGenerator.UI;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+internal static class Program
+{
+    private static void Main()
+    {
+        ManualLogSource.Output = Console.WriteLine;
+        EventSystem.current = new GameObject("EventSystem").AddComponent<EventSystem>();
+        Plugin plugin = Chainloader.Load<Plugin>();
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            Console.WriteLine("> " + line);
+            try { Run(line); }
+            catch (Exception ex) { Console.WriteLine("! " + ex.Message); }
+        }
+        UnityEngine.Object.Destroy(plugin.gameObject);
+        Frame.Run();
+    }
+
+    private static void Run(string line)
+    {
+        string[] parts = line.Split(' ', 2);
+        string arg = parts.Length > 1 ? parts[1].Trim() : string.Empty;
+        switch (parts[0])
+        {
+            case "login":
+                SceneManager.LoadScene("Login");
+                new GameObject("Copyright Text").AddComponent<TextMeshProUGUI>().text = "© Game Studio";
+                Frame.Run();
+                break;
+            case "board":
+                SceneManager.LoadScene("Board");
+                new GameObject("BoardSessionManager").AddComponent<BoardSessionManager>();
+                new GameObject("LocalClient").AddComponent<LocalClient>();
+                new GameObject("CameraController").AddComponent<CameraController>();
+                BoardSessionManager.OpenBoard(arg);
+                LocalClient.IsInGmMode = true;
+                new GameObject("GUIManager", typeof(RectTransform)).AddComponent<GUIManager>().Build();
+                Frame.Run();
+                break;
+            case "leave":
+                UnityEngine.Object.Destroy(GUIManager.Instance.gameObject);
+                BoardSessionManager.LeaveBoard();
+                Frame.Run();
+                break;
+            case "frames":
+                for (int i = int.Parse(arg); i > 0; i--) Frame.Run();
+                break;
+            case "tab":
+                UIContainerContent content = UnityEngine.Object.FindObjectsOfType<UIContainerContent>(true).First();
+                UI_BorderContainer container = content.GetComponentInParent<UI_BorderContainer>() ?? GUIManager.Instance.RightContainer;
+                container.SelectPanel(content);
+                Frame.Run();
+                break;
+            case "click":
+                Click(Find<Selectable>(arg, s => s is Button || s is Toggle).gameObject);
+                break;
+            case "toggle":
+                Click(Find<Toggle>(arg, t => true)?.gameObject ?? Find<Button>(arg, b => true).gameObject);
+                break;
+            case "slider":
+                string[] sv = arg.Split('=');
+                Find<Slider>(sv[0].Trim(), s => true).value = float.Parse(sv[1], System.Globalization.CultureInfo.InvariantCulture);
+                Frame.Run();
+                break;
+            case "input":
+                string[] iv = arg.Split('=', 2);
+                TMP_InputField field = Find<TMP_InputField>(iv[0].Trim(), f => true);
+                field.text = iv[1].Trim();
+                field.DeactivateInputField();
+                Frame.Run();
+                break;
+            case "key":
+                KeyCode[] keys = arg.Split('+').Select(k => k.ToLowerInvariant() switch
+                {
+                    "ctrl" => KeyCode.LeftControl,
+                    "shift" => KeyCode.LeftShift,
+                    _ => Enum.Parse<KeyCode>(k, true)
+                }).ToArray();
+                foreach (KeyCode k in keys) Frame.Press(k);
+                Frame.Run();
+                foreach (KeyCode k in keys) Frame.Release(k);
+                Frame.Run();
+                break;
+            case "map":
+                Map(arg.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                break;
+            case "print":
+                Print(arg);
+                break;
+            default:
+                Console.WriteLine("! unknown command");
+                break;
+        }
+    }
+
+    /// <summary>The active control whose own text, or a label beside it, starts with the label.</summary>
+    private static T Find<T>(string label, Func<T, bool> filter) where T : Component
+    {
+        bool Matches(TMP_Text t) => t != null && t.text.Contains(label, StringComparison.OrdinalIgnoreCase);
+        T[] all = UnityEngine.Object.FindObjectsOfType<T>().Where(c => c.gameObject.activeInHierarchy && filter(c)).ToArray();
+        return all.FirstOrDefault(c => c.GetComponentsInChildren<TMP_Text>().Any(Matches))
+            ?? all.FirstOrDefault(c => c.transform.parent != null && c.transform.parent.GetComponentsInChildren<TMP_Text>().Any(Matches))
+            ?? all.FirstOrDefault(c => c.transform.parent?.parent != null && c.transform.parent.parent.GetComponentsInChildren<TMP_Text>().Any(Matches))
+            ?? throw new InvalidOperationException($"no {typeof(T).Name} labelled '{label}'");
+    }
+
+    private static void Click(GameObject target)
+    {
+        EventSystem.Dispatch<IPointerClickHandler>(target, new PointerEventData(EventSystem.current), (h, e) => h.OnPointerClick(e));
+        Frame.Run();
+    }
+
+    /// <summary>Pointer press, drag or release over the centre of a cell of the open map.</summary>
+    private static void Map(string[] a)
+    {
+        InteractiveMapCanvas map = UnityEngine.Object.FindObjectsOfType<InteractiveMapCanvas>().Last(m => m.gameObject.activeInHierarchy);
+        RectTransform container = map.GetComponentsInChildren<RectTransform>().First(r => r.name == "MapContainer");
+        int w = (int)typeof(InteractiveMapCanvas).GetField("_gridW", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(map);
+        int d = (int)typeof(InteractiveMapCanvas).GetField("_gridD", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(map);
+        Rect r = container.rect;
+        float lx = r.xMin + 1f + (int.Parse(a[1]) + 0.5f) / w * (r.width - 2f);
+        float ly = r.yMin + 1f + (int.Parse(a[2]) + 0.5f) / d * (r.height - 2f);
+        Vector3 p = container.position, s = container.lossyScale;
+        var e = new PointerEventData(EventSystem.current) { position = new Vector2(p.x + lx * s.x, p.y + ly * s.y), button = PointerEventData.InputButton.Left };
+        if (a[0] == "press") EventSystem.Dispatch<IPointerDownHandler>(map.gameObject, e, (h, ev) => h.OnPointerDown(ev));
+        else if (a[0] == "drag") EventSystem.Dispatch<IDragHandler>(map.gameObject, e, (h, ev) => h.OnDrag(ev));
+        else EventSystem.Dispatch<IPointerUpHandler>(map.gameObject, e, (h, ev) => h.OnPointerUp(ev));
+        Frame.Run();
+    }
+
+    private static void Print(string what)
+    {
+        string[] parts = what.Split(' ', 2);
+        switch (parts[0])
+        {
+            case "status":
+                foreach (TMP_Text t in UnityEngine.Object.FindObjectsOfType<TMP_Text>().Where(t => t.gameObject.activeInHierarchy && t.name.Contains("Status")))
+                    Console.WriteLine("status: " + t.text);
+                break;
+            case "board":
+                Board board = BoardSessionManager.Board;
+                Console.WriteLine($"board: {board?.Assets.Count ?? 0} assets, {board?.Pastes.Count ?? 0} pastes");
+                foreach (Board.Paste paste in board?.Pastes ?? Enumerable.Empty<Board.Paste>())
+                    Console.WriteLine($"  paste at {paste.Position} angle {paste.Angle}: {paste.AssetCount} assets");
+                break;
+            case "clipboard":
+                string code = GUIUtility.systemCopyBuffer ?? string.Empty;
+                Console.WriteLine($"clipboard: {code.Length} chars: {(code.Length > 60 ? code.Substring(0, 60) + "..." : code)}");
+                break;
+            case "hand":
+                Console.WriteLine(SlabBuilderBoardTool.Held == null ? "hand: empty" : $"hand: slab of {SlabBuilderBoardTool.Held.AssetCount} assets");
+                break;
+            case "login":
+                Console.WriteLine("login: " + GameObject.Find("Copyright Text")?.GetComponent<TMP_Text>()?.text);
+                break;
+            case "buttons":
+                foreach (Selectable b in UnityEngine.Object.FindObjectsOfType<Selectable>().Where(b => b.gameObject.activeInHierarchy))
+                    Console.WriteLine($"{b.GetType().Name}: {b.GetComponentInChildren<TMP_Text>()?.text}");
+                break;
+            case "text":
+                foreach (TMP_Text t in UnityEngine.Object.FindObjectsOfType<TMP_Text>().Where(t => t.gameObject.activeInHierarchy && t.text.Contains(parts[1], StringComparison.OrdinalIgnoreCase)))
+                    Console.WriteLine($"text: {t.text}");
+                break;
+        }
+    }
+}
