@@ -48,8 +48,8 @@ internal static class Program
         switch (parts[0])
         {
             case "login":
-                SceneManager.LoadScene("Login");
                 new GameObject("Copyright Text").AddComponent<TextMeshProUGUI>().text = "© Game Studio";
+                SceneManager.LoadScene("Login");
                 Frame.Run();
                 break;
             case "board":
