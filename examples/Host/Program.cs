@@ -4,7 +4,7 @@
  * a user would see. Commands (a label is any part of a control's text, case-insensitive):
  *   login | board <name> | leave | frames <n> | tab
  *   click <label> | slider <label> = <value> | toggle <label> | input <label> = <text>
- *   key [ctrl+][shift+]<KeyCode> | map press|drag|release <gx> <gz>
+ *   key [ctrl+][shift+]<KeyCode> | map press|drag|release <gx> <gz> | drag move|resize <dx> <dy>
  *   print status|board|clipboard|hand|login|text <substring>
  */
 using System;
@@ -104,6 +104,21 @@ internal static class Program
                 foreach (KeyCode k in keys) Frame.Press(k);
                 Frame.Run();
                 foreach (KeyCode k in keys) Frame.Release(k);
+                Frame.Run();
+                break;
+            case "drag":
+                string[] dv = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                MonoBehaviour handle = dv[0] == "resize"
+                    ? UnityEngine.Object.FindObjectsOfType<WindowResizeHandle>().Last(h => h.gameObject.activeInHierarchy)
+                    : UnityEngine.Object.FindObjectsOfType<WindowDragHandle>().Last(h => h.gameObject.activeInHierarchy);
+                Vector3 at = handle.transform.position;
+                var start = new PointerEventData(EventSystem.current) { position = new Vector2(at.x, at.y) };
+                var end = new PointerEventData(EventSystem.current) { position = new Vector2(at.x + float.Parse(dv[1]), at.y + float.Parse(dv[2])) };
+                EventSystem.Dispatch<IPointerDownHandler>(handle.gameObject, start, (h, e) => h.OnPointerDown(e));
+                EventSystem.Dispatch<IBeginDragHandler>(handle.gameObject, start, (h, e) => h.OnBeginDrag(e));
+                EventSystem.Dispatch<IDragHandler>(handle.gameObject, end, (h, e) => h.OnDrag(e));
+                RectTransform window = handle is WindowDragHandle move ? move.TargetWindow : ((WindowResizeHandle)handle).TargetWindow;
+                Console.WriteLine($"window: at {window.anchoredPosition}, size {window.sizeDelta}");
                 Frame.Run();
                 break;
             case "map":
