@@ -4,7 +4,7 @@
  * a user would see. Commands (a label is any part of a control's text, case-insensitive):
  *   login | board <name> | leave | frames <n> | tab
  *   click <label> | slider <label> = <value> | toggle <label> | input <label> = <text>
- *   key [ctrl+][shift+]<KeyCode> | map press|drag|release <gx> <gz> | drag move|resize <dx> <dy>
+ *   key [ctrl+][shift+]<KeyCode> | map press|drag|release <gx> <gz> [right] | map scroll <gx> <gz> <dy> | drag move|resize <dx> <dy>
  *   print status|board|clipboard|hand|login|text <substring>
  */
 using System;
@@ -150,7 +150,7 @@ internal static class Program
         Frame.Run();
     }
 
-    /// <summary>Pointer press, drag or release over the centre of a cell of the open map.</summary>
+    /// <summary>Pointer press, drag, release (right button pans) or wheel over the centre of a cell of the open map.</summary>
     private static void Map(string[] a)
     {
         InteractiveMapCanvas map = UnityEngine.Object.FindObjectsOfType<InteractiveMapCanvas>().Last(m => m.gameObject.activeInHierarchy);
@@ -161,8 +161,9 @@ internal static class Program
         float lx = r.xMin + 1f + (int.Parse(a[1]) + 0.5f) / w * (r.width - 2f);
         float ly = r.yMin + 1f + (int.Parse(a[2]) + 0.5f) / d * (r.height - 2f);
         Vector3 p = container.position, s = container.lossyScale;
-        var e = new PointerEventData(EventSystem.current) { position = new Vector2(p.x + lx * s.x, p.y + ly * s.y), button = PointerEventData.InputButton.Left };
-        if (a[0] == "press") EventSystem.Dispatch<IPointerDownHandler>(map.gameObject, e, (h, ev) => h.OnPointerDown(ev));
+        var e = new PointerEventData(EventSystem.current) { position = new Vector2(p.x + lx * s.x, p.y + ly * s.y), button = a.Length > 3 && a[3] == "right" ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left };
+        if (a[0] == "scroll") { e.scrollDelta = new Vector2(0f, float.Parse(a[3])); EventSystem.Dispatch<IScrollHandler>(map.gameObject, e, (h, ev) => h.OnScroll(ev)); }
+        else if (a[0] == "press") EventSystem.Dispatch<IPointerDownHandler>(map.gameObject, e, (h, ev) => h.OnPointerDown(ev));
         else if (a[0] == "drag") EventSystem.Dispatch<IDragHandler>(map.gameObject, e, (h, ev) => h.OnDrag(ev));
         else EventSystem.Dispatch<IPointerUpHandler>(map.gameObject, e, (h, ev) => h.OnPointerUp(ev));
         Frame.Run();
