@@ -117,13 +117,12 @@ public static class TerrainGeneratorEngine
                 ref TerrainCell2x2 cell = ref result.Cells[x, z];
                 cell.GridX = x;
                 cell.GridZ = z;
-                float groundStep = hydro.StepFloat[x, z];
+                int groundStep = Math.Max(0, (int)MathF.Round(hydro.StepFloat[x, z]));
                 float finalStep = roads.FinalStepFloat[x, z];
                 float heightNorm = PerlinNoise2D.Clamp01(finalStep / maxStepsF);
                 result.NormalizedHeightGrid[x, z] = heightNorm;
                 cell.NormalizedHeight = heightNorm;
                 cell.ElevationStep = Math.Max(0, (int)MathF.Round(finalStep));
-                cell.WorldY = cell.ElevationStep * TerrainGenerationResult.TileStepHeightUnits;
 
                 // Climate: temperature falls with height, moisture rises near water.
                 float shore = hydro.ShoreDistance[x, z];
@@ -150,13 +149,12 @@ public static class TerrainGeneratorEngine
                     cell.WaterKind = hydro.WaterKind[x, z];
                     cell.WaterDepthSteps = Math.Max(1, hydro.WaterDepthSteps[x, z]);
                     cell.WaterInwardDistance = hydro.InwardWaterDistance[x, z];
-                    int surface = Math.Max(0, (int)MathF.Round(groundStep));
-                    cell.WaterBedStep = Math.Max(0, surface - cell.WaterDepthSteps);
+                    cell.WaterBedStep = Math.Max(0, groundStep - cell.WaterDepthSteps);
                     cell.BedTile = BiomeCatalog.SelectUnderwaterBedTile(cell.ResolvedBiome, cell.WaterKind, cell.WaterDepthSteps, micro);
                     cell.BedRotationCode = cell.RotationCode;
                     cell.TopTile = BiomeCatalog.WaterTile2x2;
                     if (!roads.IsRoad[x, z])
-                        cell.ElevationStep = surface;
+                        cell.ElevationStep = groundStep;
                     result.WaterCellCount++;
                     if (cell.IsManualWater)
                         result.ManualWaterCellCount++;
@@ -174,20 +172,14 @@ public static class TerrainGeneratorEngine
                 if (cell.IsRoad)
                 {
                     result.RoadCellCount++;
-                    int mask = 0;
-                    for (int k = 0; k < 4; k++)
-                    {
-                        int nx = x + OrthoDx[k], nz = z + OrthoDz[k];
-                        if ((uint)nx < (uint)w && (uint)nz < (uint)d && roads.IsRoad[nx, nz])
-                            mask |= OrthoDirBit[k];
-                    }
+                    int mask = RoadNeighbourMask(roads.IsRoad, x, z, w, d);
                     // A road over water is a bridge whose deck RoadGenerator already raised.
                     if (cell.IsWater)
                     {
                         cell.IsBridge = true;
                         cell.IsBridgeOverWater = true;
                         cell.IsStoneBridge = stoneBridge;
-                        cell.BridgeWaterStep = Math.Max(0, (int)MathF.Round(groundStep));
+                        cell.BridgeWaterStep = groundStep;
                         cell.ElevationStep = Math.Max(cell.ElevationStep, cell.BridgeWaterStep + 1);
                         cell.RoadTile = RoadCatalog.SelectBridgeDeckTile(stoneBridge, s.RoadMaterial, mask, s.Seed, x, z, s.RandomizeTileRotation, out cell.RotationCode);
                         result.BridgeCellCount++;
@@ -200,7 +192,7 @@ public static class TerrainGeneratorEngine
                 }
                 else if (!cell.IsWater)
                 {
-                    cell.TopTile = SelectLandTile(s, result, patchNoise, ref cell, hydro, x, z, w, d, heightNorm, micro, dither);
+                    cell.TopTile = SelectLandTile(s, patchNoise, ref cell, hydro, x, z, w, d, heightNorm, micro, dither);
                 }
                 cell.WorldY = cell.ElevationStep * TerrainGenerationResult.TileStepHeightUnits;
             }
@@ -221,17 +213,23 @@ public static class TerrainGeneratorEngine
                 cell.BridgeUnderGroundStep = ground;
                 cell.UnderBridgeGroundTile = BiomeCatalog.SelectTileForBiome(cell.ResolvedBiome, ground / maxStepsF, PerlinNoise2D.Hash01(s.Seed, x, z, 11));
                 cell.UnderBridgeGroundRotCode = s.RandomizeTileRotation ? PerlinNoise2D.HashRotation90Code(s.Seed, x, z, 5) : (byte)0;
-                int mask = 0;
-                for (int k = 0; k < 4; k++)
-                {
-                    int nx = x + OrthoDx[k], nz = z + OrthoDz[k];
-                    if ((uint)nx < (uint)w && (uint)nz < (uint)d && result.Cells[nx, nz].IsRoad)
-                        mask |= OrthoDirBit[k];
-                }
-                cell.RoadTile = RoadCatalog.SelectBridgeDeckTile(stoneBridge, s.RoadMaterial, mask, s.Seed, x, z, s.RandomizeTileRotation, out cell.RotationCode);
+                cell.RoadTile = RoadCatalog.SelectBridgeDeckTile(stoneBridge, s.RoadMaterial, RoadNeighbourMask(roads.IsRoad, x, z, w, d), s.Seed, x, z, s.RandomizeTileRotation, out cell.RotationCode);
                 cell.TopTile = cell.RoadTile.AsSurfaceTileDef;
                 result.BridgeCellCount++;
             }
+    }
+
+    /// <summary>RoadCatalog direction bits of the orthogonal neighbours that are road.</summary>
+    private static int RoadNeighbourMask(bool[,] isRoad, int x, int z, int w, int d)
+    {
+        int mask = 0;
+        for (int k = 0; k < 4; k++)
+        {
+            int nx = x + OrthoDx[k], nz = z + OrthoDz[k];
+            if ((uint)nx < (uint)w && (uint)nz < (uint)d && isRoad[nx, nz])
+                mask |= OrthoDirBit[k];
+        }
+        return mask;
     }
 
     private static bool HasNeighbour(TerrainGenerationResult result, int x, int z, int w, int d, Func<TerrainCell2x2, bool> test)
@@ -308,7 +306,7 @@ public static class TerrainGeneratorEngine
     }
 
     /// <summary>Shoreline band first, then road cut and fill slopes, then the biome's own pool.</summary>
-    private static SurfaceTile2x2Def SelectLandTile(TerrainGenSettings s, TerrainGenerationResult result, PerlinNoise2D patchNoise,
+    private static SurfaceTile2x2Def SelectLandTile(TerrainGenSettings s, PerlinNoise2D patchNoise,
         ref TerrainCell2x2 cell, HydrologyResult hydro, int x, int z, int w, int d, float heightNorm, float micro, float dither)
     {
         if (s.BlendShorelineTiles && cell.NearestWaterKind != WaterBodyKind.None)
