@@ -161,11 +161,13 @@ internal static class Program
         float lx = r.xMin + 1f + (int.Parse(a[1]) + 0.5f) / w * (r.width - 2f);
         float ly = r.yMin + 1f + (int.Parse(a[2]) + 0.5f) / d * (r.height - 2f);
         Vector3 p = container.position, s = container.lossyScale;
-        var e = new PointerEventData(EventSystem.current) { position = new Vector2(p.x + lx * s.x, p.y + ly * s.y), button = a.Length > 3 && a[3] == "right" ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left };
+        bool right = a.Length > 3 && a[3] == "right";
+        KeyCode button = right ? KeyCode.Mouse1 : KeyCode.Mouse0;
+        var e = new PointerEventData(EventSystem.current) { position = new Vector2(p.x + lx * s.x, p.y + ly * s.y), button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left };
         if (a[0] == "scroll") { e.scrollDelta = new Vector2(0f, float.Parse(a[3])); EventSystem.Dispatch<IScrollHandler>(map.gameObject, e, (h, ev) => h.OnScroll(ev)); }
-        else if (a[0] == "press") EventSystem.Dispatch<IPointerDownHandler>(map.gameObject, e, (h, ev) => h.OnPointerDown(ev));
+        else if (a[0] == "press") { Frame.Press(button); EventSystem.Dispatch<IPointerDownHandler>(map.gameObject, e, (h, ev) => h.OnPointerDown(ev)); }
         else if (a[0] == "drag") EventSystem.Dispatch<IDragHandler>(map.gameObject, e, (h, ev) => h.OnDrag(ev));
-        else EventSystem.Dispatch<IPointerUpHandler>(map.gameObject, e, (h, ev) => h.OnPointerUp(ev));
+        else { Frame.Release(button); EventSystem.Dispatch<IPointerUpHandler>(map.gameObject, e, (h, ev) => h.OnPointerUp(ev)); }
         Frame.Run();
     }
 
