@@ -141,7 +141,8 @@ public static class TerrainGeneratorEngine
                 float dither = PerlinNoise2D.Hash01(s.Seed, x, z, 23);
                 cell.RotationCode = s.RandomizeTileRotation ? PerlinNoise2D.HashRotation90Code(s.Seed, x, z, 5) : (byte)0;
 
-                // Water: the step holds the surface, the bed lies WaterDepthSteps below it.
+                // Water: the step holds the surface, the bed lies WaterDepthSteps below it (under step 0
+                // for water at the lowest level).
                 cell.IsWater = hydro.IsWater[x, z];
                 cell.IsManualWater = hydro.IsManualWater[x, z];
                 if (cell.IsWater)
@@ -149,7 +150,7 @@ public static class TerrainGeneratorEngine
                     cell.WaterKind = hydro.WaterKind[x, z];
                     cell.WaterDepthSteps = Math.Max(1, hydro.WaterDepthSteps[x, z]);
                     cell.WaterInwardDistance = hydro.InwardWaterDistance[x, z];
-                    cell.WaterBedStep = Math.Max(0, groundStep - cell.WaterDepthSteps);
+                    cell.WaterBedStep = groundStep - cell.WaterDepthSteps;
                     cell.BedTile = BiomeCatalog.SelectUnderwaterBedTile(cell.ResolvedBiome, cell.WaterKind, cell.WaterDepthSteps, micro);
                     cell.BedRotationCode = cell.RotationCode;
                     cell.TopTile = BiomeCatalog.WaterTile2x2;
@@ -413,8 +414,9 @@ public static class TerrainGeneratorEngine
                         if ((uint)nx < (uint)w && (uint)nz < (uint)d)
                             lowest = Math.Min(lowest, SolidTopStep(result.Cells[nx, nz]));
                     }
+                    // Supports reach down to the lowest neighbour, and below step 0 only beside a bed there.
                     if (solid > lowest)
-                        supports = Math.Min(Math.Min(solid - lowest - 1 + overlap, cap - 1), solid);
+                        supports = Math.Min(Math.Min(solid - lowest - 1 + overlap, cap - 1), solid - Math.Min(0, lowest));
                 }
                 string supportGuid = cell.IsRoad && !cell.IsBridge
                     ? RoadCatalog.SelectRetainingFoundationGuid(cell.RoadMaterial, cell.ResolvedBiome, true, cell.RoadFillHeight, cell.RoadCutDepth)
