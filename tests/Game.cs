@@ -27,7 +27,12 @@ internal sealed class Game : IDisposable
         Copyright.text = "(c)";
         SceneManager.LoadScene("Login");
         Frame.Run();
-        if (!board) return;
+        if (board) OpenBoard();
+    }
+
+    /// <summary>Loads a board as GM with the game's UI, as the board scene does.</summary>
+    public void OpenBoard()
+    {
         SceneManager.LoadScene("Board");
         new GameObject("BoardSessionManager").AddComponent<BoardSessionManager>();
         new GameObject("LocalClient").AddComponent<LocalClient>();

@@ -58,6 +58,15 @@ public class PluginJobsTests
     }
 
     [Fact]
+    public void Mount_OnTheConfiguredLeftDockSide()
+    {
+        using var game = new Game(board: false);
+        game.Plugin.Config.Bind("UI", "DockSide", DockSide.Right).Value = DockSide.Left;
+        game.OpenBoard();
+        Assert.Same(GUIManager.Instance.LeftContainer, game.Tab.GetComponentInParent<UI_BorderContainer>());
+    }
+
+    [Fact]
     public void Panel_DragResizeSeedRandomPresets_AreAppliedAndSaved()
     {
         using var game = new Game();
@@ -166,6 +175,9 @@ public class PluginJobsTests
         Generate(game);
         Assert.Equal(placed, game.Board.Assets.Count);
         Assert.Equal(8, game.Board.Pastes.Count);
+        game.Click("[✓] Clear previous terrain before building");
+        Generate(game);
+        Assert.Equal(2 * placed, game.Board.Assets.Count);
     }
 
     [Fact]
