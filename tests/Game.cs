@@ -131,6 +131,8 @@ internal sealed class Game : IDisposable
             UnityEngine.Object.Destroy(root.gameObject);
         BoardSessionManager.LeaveBoard();
         LocalClient.IsInGmMode = false;
+        CameraController.ControllerPosition = Vector3.zero;
+        BoardNavigationManager.CurrentNorthDirection = 0f;
         Frame.Run();
     }
 }

@@ -256,8 +256,6 @@ public class PluginJobsTests
         before = game.Board.Pastes.Count;
         Generate(game);
         Assert.All(game.Board.Pastes.Skip(before), p => Assert.Equal(6, p.Angle));
-        BoardNavigationManager.CurrentNorthDirection = 0f;
-        CameraController.ControllerPosition = Vector3.zero;
     }
 
     [Fact]
