@@ -5,6 +5,7 @@
  *   login | board <name> | leave | frames <n> | tab
  *   click <label> | slider <label> = <value> | toggle <label> | input <label> = <text>
  *   key [ctrl+][shift+]<KeyCode> | map press|drag|release <gx> <gz> [right] | map scroll <gx> <gz> <dy> | drag move|resize <dx> <dy>
+ *   gm on|off | camera <x> <z> | north <degrees>
  *   print status|board|clipboard|hand|login|text <substring>
  */
 using System;
@@ -66,6 +67,16 @@ internal static class Program
                 UnityEngine.Object.Destroy(GUIManager.Instance.gameObject);
                 BoardSessionManager.LeaveBoard();
                 Frame.Run();
+                break;
+            case "gm":
+                LocalClient.IsInGmMode = arg == "on";
+                break;
+            case "camera":
+                string[] cv = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                CameraController.ControllerPosition = new Vector3(float.Parse(cv[0]), 0f, float.Parse(cv[1]));
+                break;
+            case "north":
+                BoardNavigationManager.CurrentNorthDirection = float.Parse(arg);
                 break;
             case "frames":
                 for (int i = int.Parse(arg); i > 0; i--) Frame.Run();
@@ -133,12 +144,13 @@ internal static class Program
         }
     }
 
-    /// <summary>The active control whose own text, or a label beside it, starts with the label.</summary>
+    /// <summary>The active control named the label, or whose own text is it, or whose text or a label beside it contains it.</summary>
     private static T Find<T>(string label, Func<T, bool> filter) where T : Component
     {
         bool Matches(TMP_Text t) => t != null && t.text.Contains(label, StringComparison.OrdinalIgnoreCase);
         T[] all = UnityEngine.Object.FindObjectsOfType<T>().Where(c => c.gameObject.activeInHierarchy && filter(c)).ToArray();
-        return all.FirstOrDefault(c => c.GetComponentsInChildren<TMP_Text>().Any(Matches))
+        return all.FirstOrDefault(c => c.name == label) ?? all.FirstOrDefault(c => c.GetComponentsInChildren<TMP_Text>().Any(t => t.text.Trim() == label))
+            ?? all.FirstOrDefault(c => c.GetComponentsInChildren<TMP_Text>().Any(Matches))
             ?? all.FirstOrDefault(c => c.transform.parent != null && c.transform.parent.GetComponentsInChildren<TMP_Text>().Any(Matches))
             ?? all.FirstOrDefault(c => c.transform.parent?.parent != null && c.transform.parent.parent.GetComponentsInChildren<TMP_Text>().Any(Matches))
             ?? throw new InvalidOperationException($"no {typeof(T).Name} labelled '{label}'");
