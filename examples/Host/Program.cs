@@ -40,6 +40,7 @@ internal static class Program
         }
         UnityEngine.Object.Destroy(plugin.gameObject);
         Frame.Run();
+        Print("login");
     }
 
     private static void Run(string line)
@@ -54,6 +55,8 @@ internal static class Program
                 Frame.Run();
                 break;
             case "board":
+                GameObject loginText = GameObject.Find("Copyright Text");
+                if (loginText != null) UnityEngine.Object.Destroy(loginText); // goes with the login scene
                 SceneManager.LoadScene("Board");
                 new GameObject("BoardSessionManager").AddComponent<BoardSessionManager>();
                 new GameObject("LocalClient").AddComponent<LocalClient>();
