@@ -12,7 +12,8 @@ using UnityEngine.UI;
 /// <summary>
 /// The game's part around the plug-in, as the host example plays it: the plug-in is loaded through
 /// the BepInEx stand-in, then the login screen, a board, the tab, clicks, keys and the map are
-/// driven through the stand-ins. Dispose stops the plug-in and clears the scene for the next test.
+/// driven through the stand-ins with the host's GameInput. Dispose stops the plug-in and clears
+/// the scene for the next test.
 /// </summary>
 internal sealed class Game : IDisposable
 {
@@ -59,21 +60,9 @@ internal sealed class Game : IDisposable
         for (int i = 0; i < count; i++) Frame.Run();
     }
 
-    /// <summary>The active control (under root, if given) whose text is the label, else contains it, else has it beside it.</summary>
-    public T Find<T>(string label, Component root = null) where T : Component
-    {
-        bool Matches(Transform t) => t != null && t.GetComponentsInChildren<TMP_Text>().Any(x => x.text.Contains(label, StringComparison.OrdinalIgnoreCase));
-        T[] all = (root ? root.GetComponentsInChildren<T>() : UnityEngine.Object.FindObjectsOfType<T>()).Where(c => c.gameObject.activeInHierarchy).ToArray();
-        return all.FirstOrDefault(c => c.GetComponentsInChildren<TMP_Text>().Any(x => x.text.Trim() == label))
-            ?? all.FirstOrDefault(c => Matches(c.transform)) ?? all.First(c => Matches(c.transform.parent));
-    }
+    public T Find<T>(string label, Component root = null) where T : Component => GameInput.Find<T>(label, root);
 
-    public void Click(string label, Component root = null)
-    {
-        GameObject target = Find<Selectable>(label, root).gameObject;
-        EventSystem.Dispatch<IPointerClickHandler>(target, new PointerEventData(EventSystem.current), (h, e) => h.OnPointerClick(e));
-        Frame.Run();
-    }
+    public void Click(string label, Component root = null) => GameInput.Click(Find<Selectable>(label, root).gameObject);
 
     public void Type(string label, string text)
     {
@@ -83,13 +72,7 @@ internal sealed class Game : IDisposable
         Frame.Run();
     }
 
-    public void Key(params KeyCode[] keys)
-    {
-        foreach (KeyCode k in keys) Frame.Press(k);
-        Frame.Run();
-        foreach (KeyCode k in keys) Frame.Release(k);
-        Frame.Run();
-    }
+    public void Key(params KeyCode[] keys) => GameInput.Key(keys);
 
     /// <summary>Active texts that contain the part.</summary>
     public string Text(string part) => string.Join("\n", UnityEngine.Object.FindObjectsOfType<TMP_Text>()
@@ -99,24 +82,7 @@ internal sealed class Game : IDisposable
         .Where(t => t.gameObject.activeInHierarchy && t.name.Contains("Status")).Select(t => t.text));
 
     /// <summary>A pointer event over the open map at fractions (u, v) of its width and depth.</summary>
-    public void Map(string action, float u, float v, bool right = false, float scroll = 0f)
-    {
-        KeyCode button = right ? KeyCode.Mouse1 : KeyCode.Mouse0;
-        InteractiveMapCanvas map = UnityEngine.Object.FindObjectsOfType<InteractiveMapCanvas>().Last(m => m.gameObject.activeInHierarchy);
-        RectTransform cells = map.GetComponentsInChildren<RectTransform>().First(r => r.name == "MapContainer");
-        var e = new PointerEventData(EventSystem.current)
-        {
-            position = new Vector2(cells.position.x + (cells.rect.xMin + u * cells.rect.width) * cells.lossyScale.x,
-                cells.position.y + (cells.rect.yMin + v * cells.rect.height) * cells.lossyScale.y),
-            button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left,
-            scrollDelta = new Vector2(0f, scroll),
-        };
-        if (action == "scroll") EventSystem.Dispatch<IScrollHandler>(map.gameObject, e, (h, ev) => h.OnScroll(ev));
-        else if (action == "press") { Frame.Press(button); EventSystem.Dispatch<IPointerDownHandler>(map.gameObject, e, (h, ev) => h.OnPointerDown(ev)); }
-        else if (action == "drag") EventSystem.Dispatch<IDragHandler>(map.gameObject, e, (h, ev) => h.OnDrag(ev));
-        else { Frame.Release(button); EventSystem.Dispatch<IPointerUpHandler>(map.gameObject, e, (h, ev) => h.OnPointerUp(ev)); }
-        Frame.Run();
-    }
+    public void Map(string action, float u, float v, bool right = false, float scroll = 0f) => GameInput.Map(action, u, v, right, scroll);
 
     public void Stop()
     {

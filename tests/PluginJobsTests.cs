@@ -74,9 +74,9 @@ public class PluginJobsTests
         WindowDragHandle move = UnityEngine.Object.FindObjectsOfType<WindowDragHandle>().First(h => h.gameObject.activeInHierarchy);
         WindowResizeHandle resize = UnityEngine.Object.FindObjectsOfType<WindowResizeHandle>().First(h => h.gameObject.activeInHierarchy);
         Vector2 at = move.TargetWindow.anchoredPosition, size = resize.TargetWindow.sizeDelta;
-        Drag(move, -120f, 40f);
+        GameInput.Drag(move, -120f, 40f);
         Assert.Equal(at + new Vector2(-120f, 40f), move.TargetWindow.anchoredPosition);
-        Drag(resize, 60f, 80f);
+        GameInput.Drag(resize, 60f, 80f);
         Assert.Equal(size.x + 60f, resize.TargetWindow.sizeDelta.x);
 
         int saves = game.Plugin.Config.SaveCount;
@@ -103,17 +103,6 @@ public class PluginJobsTests
         game.Frames(3);
         Assert.Equal(0, game.Panel.CurrentResult.TotalPropCount);
         Assert.True(game.Plugin.Config.SaveCount > saves);
-    }
-
-    private static void Drag(MonoBehaviour handle, float dx, float dy)
-    {
-        Vector3 at = handle.transform.position;
-        var start = new PointerEventData(EventSystem.current) { position = new Vector2(at.x, at.y) };
-        var end = new PointerEventData(EventSystem.current) { position = new Vector2(at.x + dx, at.y + dy) };
-        EventSystem.Dispatch<IPointerDownHandler>(handle.gameObject, start, (h, e) => h.OnPointerDown(e));
-        EventSystem.Dispatch<IBeginDragHandler>(handle.gameObject, start, (h, e) => h.OnBeginDrag(e));
-        EventSystem.Dispatch<IDragHandler>(handle.gameObject, end, (h, e) => h.OnDrag(e));
-        Frame.Run();
     }
 
     [Fact]

@@ -1,7 +1,7 @@
 /*
  * Host example: does the game's part around the plug-in and no more. It loads the plug-in through
  * the BepInEx stand-in, then applies one input event per line from standard input and prints what
- * a user would see. Commands (a label is any part of a control's text, case-insensitive):
+ * a user would see. Commands (a label is a control's name, its text, or part of its text; GameInput.cs plays the input):
  *   login | board <name> | leave | frames <n> | tab
  *   click <label> | slider <label> = <value> | toggle <label> | input <label> = <text>
  *   key [ctrl+][shift+]<KeyCode> | map press|drag|release <gx> <gz> [right] | map scroll <gx> <gz> <dy> | drag move|resize <dx> <dy>
@@ -91,19 +91,17 @@ internal static class Program
                 Frame.Run();
                 break;
             case "click":
-                Click(Find<Selectable>(arg, s => s is Button || s is Toggle).gameObject);
-                break;
             case "toggle":
-                Click(Find<Toggle>(arg, t => true)?.gameObject ?? Find<Button>(arg, b => true).gameObject);
+                GameInput.Click(GameInput.Find<Selectable>(arg, filter: s => s is Button || s is Toggle).gameObject);
                 break;
             case "slider":
                 string[] sv = arg.Split('=');
-                Find<Slider>(sv[0].Trim(), s => true).value = float.Parse(sv[1], System.Globalization.CultureInfo.InvariantCulture);
+                GameInput.Find<Slider>(sv[0].Trim()).value = float.Parse(sv[1], System.Globalization.CultureInfo.InvariantCulture);
                 Frame.Run();
                 break;
             case "input":
                 string[] iv = arg.Split('=', 2);
-                TMP_InputField field = Find<TMP_InputField>(iv[0].Trim(), f => true);
+                TMP_InputField field = GameInput.Find<TMP_InputField>(iv[0].Trim());
                 field.text = iv[1].Trim();
                 field.DeactivateInputField();
                 Frame.Run();
@@ -115,25 +113,16 @@ internal static class Program
                     "shift" => KeyCode.LeftShift,
                     _ => Enum.Parse<KeyCode>(k, true)
                 }).ToArray();
-                foreach (KeyCode k in keys) Frame.Press(k);
-                Frame.Run();
-                foreach (KeyCode k in keys) Frame.Release(k);
-                Frame.Run();
+                GameInput.Key(keys);
                 break;
             case "drag":
                 string[] dv = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 MonoBehaviour handle = dv[0] == "resize"
                     ? UnityEngine.Object.FindObjectsOfType<WindowResizeHandle>().Last(h => h.gameObject.activeInHierarchy)
                     : UnityEngine.Object.FindObjectsOfType<WindowDragHandle>().Last(h => h.gameObject.activeInHierarchy);
-                Vector3 at = handle.transform.position;
-                var start = new PointerEventData(EventSystem.current) { position = new Vector2(at.x, at.y) };
-                var end = new PointerEventData(EventSystem.current) { position = new Vector2(at.x + float.Parse(dv[1]), at.y + float.Parse(dv[2])) };
-                EventSystem.Dispatch<IPointerDownHandler>(handle.gameObject, start, (h, e) => h.OnPointerDown(e));
-                EventSystem.Dispatch<IBeginDragHandler>(handle.gameObject, start, (h, e) => h.OnBeginDrag(e));
-                EventSystem.Dispatch<IDragHandler>(handle.gameObject, end, (h, e) => h.OnDrag(e));
+                GameInput.Drag(handle, float.Parse(dv[1]), float.Parse(dv[2]));
                 RectTransform window = handle is WindowDragHandle move ? move.TargetWindow : ((WindowResizeHandle)handle).TargetWindow;
                 Console.WriteLine($"window: at {window.anchoredPosition}, size {window.sizeDelta}");
-                Frame.Run();
                 break;
             case "map":
                 Map(arg.Split(' ', StringSplitOptions.RemoveEmptyEntries));
@@ -147,43 +136,14 @@ internal static class Program
         }
     }
 
-    /// <summary>The active control named the label, or whose own text is it, or whose text or a label beside it contains it.</summary>
-    private static T Find<T>(string label, Func<T, bool> filter) where T : Component
-    {
-        bool Matches(TMP_Text t) => t != null && t.text.Contains(label, StringComparison.OrdinalIgnoreCase);
-        T[] all = UnityEngine.Object.FindObjectsOfType<T>().Where(c => c.gameObject.activeInHierarchy && filter(c)).ToArray();
-        return all.FirstOrDefault(c => c.name == label) ?? all.FirstOrDefault(c => c.GetComponentsInChildren<TMP_Text>().Any(t => t.text.Trim() == label))
-            ?? all.FirstOrDefault(c => c.GetComponentsInChildren<TMP_Text>().Any(Matches))
-            ?? all.FirstOrDefault(c => c.transform.parent != null && c.transform.parent.GetComponentsInChildren<TMP_Text>().Any(Matches))
-            ?? all.FirstOrDefault(c => c.transform.parent?.parent != null && c.transform.parent.parent.GetComponentsInChildren<TMP_Text>().Any(Matches))
-            ?? throw new InvalidOperationException($"no {typeof(T).Name} labelled '{label}'");
-    }
-
-    private static void Click(GameObject target)
-    {
-        EventSystem.Dispatch<IPointerClickHandler>(target, new PointerEventData(EventSystem.current), (h, e) => h.OnPointerClick(e));
-        Frame.Run();
-    }
-
     /// <summary>Pointer press, drag, release (right button pans) or wheel over the centre of a cell of the open map.</summary>
     private static void Map(string[] a)
     {
-        InteractiveMapCanvas map = UnityEngine.Object.FindObjectsOfType<InteractiveMapCanvas>().Last(m => m.gameObject.activeInHierarchy);
-        RectTransform container = map.GetComponentsInChildren<RectTransform>().First(r => r.name == "MapContainer");
+        InteractiveMapCanvas map = GameInput.OpenMap;
         int w = (int)typeof(InteractiveMapCanvas).GetField("_gridW", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(map);
         int d = (int)typeof(InteractiveMapCanvas).GetField("_gridD", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(map);
-        Rect r = container.rect;
-        float lx = r.xMin + 1f + (int.Parse(a[1]) + 0.5f) / w * (r.width - 2f);
-        float ly = r.yMin + 1f + (int.Parse(a[2]) + 0.5f) / d * (r.height - 2f);
-        Vector3 p = container.position, s = container.lossyScale;
         bool right = a.Length > 3 && a[3] == "right";
-        KeyCode button = right ? KeyCode.Mouse1 : KeyCode.Mouse0;
-        var e = new PointerEventData(EventSystem.current) { position = new Vector2(p.x + lx * s.x, p.y + ly * s.y), button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left };
-        if (a[0] == "scroll") { e.scrollDelta = new Vector2(0f, float.Parse(a[3])); EventSystem.Dispatch<IScrollHandler>(map.gameObject, e, (h, ev) => h.OnScroll(ev)); }
-        else if (a[0] == "press") { Frame.Press(button); EventSystem.Dispatch<IPointerDownHandler>(map.gameObject, e, (h, ev) => h.OnPointerDown(ev)); }
-        else if (a[0] == "drag") EventSystem.Dispatch<IDragHandler>(map.gameObject, e, (h, ev) => h.OnDrag(ev));
-        else { Frame.Release(button); EventSystem.Dispatch<IPointerUpHandler>(map.gameObject, e, (h, ev) => h.OnPointerUp(ev)); }
-        Frame.Run();
+        GameInput.Map(a[0], (int.Parse(a[1]) + 0.5f) / w, (int.Parse(a[2]) + 0.5f) / d, right, a[0] == "scroll" ? float.Parse(a[3]) : 0f);
     }
 
     private static void Print(string what)
