@@ -1,11 +1,12 @@
 /*
  * Stand-in for BepInEx, the plug-in loader: BaseUnityPlugin with its Logger, Config and Info,
  * the [BepInPlugin] attribute, ManualLogSource writing to the console, a ConfigFile that keeps
- * entries in memory, and Chainloader.Load, which starts a plug-in class on its own GameObject as
+ * entries in memory, Paths.ConfigPath (a folder beside the running program), and Chainloader.Load, which starts a plug-in class on its own GameObject as
  * the loader does.
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -44,6 +45,12 @@ namespace BepInEx
         public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
+    }
+
+    public static class Paths
+    {
+        /// <summary>The config folder, BepInEx/config beside the running program, created when missing.</summary>
+        public static string ConfigPath => Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "BepInEx", "config")).FullName;
     }
 
     public static class Chainloader

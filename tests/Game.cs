@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using BepInEx;
 using TMPro;
@@ -12,16 +13,20 @@ using UnityEngine.UI;
 /// <summary>
 /// The game's part around the plug-in, as the host example plays it: the plug-in is loaded through
 /// the BepInEx stand-in, then the login screen, a board, the tab, clicks, keys and the map are
-/// driven through the stand-ins with the host's GameInput. Dispose stops the plug-in and clears
-/// the scene for the next test.
+/// driven through the stand-ins with the host's GameInput. A game starts from no saved settings
+/// unless it keeps them; Dispose stops the plug-in and clears the scene for the next test.
 /// </summary>
 internal sealed class Game : IDisposable
 {
     public readonly Plugin Plugin;
     public readonly TextMeshProUGUI Copyright;
 
-    public Game(bool board = true)
+    /// <summary>The plug-in's settings file in the BepInEx config folder.</summary>
+    public static string SettingsFile => Path.Combine(Paths.ConfigPath, "com.tsterraingenerator.plugin.json");
+
+    public Game(bool board = true, bool keepSettings = false)
     {
+        if (!keepSettings) File.Delete(SettingsFile);
         EventSystem.current = new GameObject("EventSystem").AddComponent<EventSystem>();
         Plugin = Chainloader.Load<Plugin>();
         Copyright = new GameObject("Copyright Text").AddComponent<TextMeshProUGUI>();

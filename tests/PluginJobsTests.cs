@@ -1,6 +1,6 @@
 using System;
+using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using Runtime.Scripts;
 using TMPro;
 using TSTerrainGenerator.Core;
@@ -67,58 +67,87 @@ public class PluginJobsTests
     }
 
     [Fact]
-    public void Panel_DragResizeSeedRandomPresets_AreAppliedAndSaved()
+    public void Panel_DragResizeSeedRandomPresets_AreAppliedAndKeptAfterARestart()
     {
-        using var game = new Game();
-        game.SelectTab();
-        WindowDragHandle move = UnityEngine.Object.FindObjectsOfType<WindowDragHandle>().First(h => h.gameObject.activeInHierarchy);
-        WindowResizeHandle resize = UnityEngine.Object.FindObjectsOfType<WindowResizeHandle>().First(h => h.gameObject.activeInHierarchy);
-        Vector2 at = move.TargetWindow.anchoredPosition, size = resize.TargetWindow.sizeDelta;
-        GameInput.Drag(move, -120f, 40f);
-        Assert.Equal(at + new Vector2(-120f, 40f), move.TargetWindow.anchoredPosition);
-        GameInput.Drag(resize, 60f, 80f);
-        Assert.Equal(size.x + 60f, resize.TargetWindow.sizeDelta.x);
+        int seed;
+        using (var game = new Game())
+        {
+            game.SelectTab();
+            WindowDragHandle move = UnityEngine.Object.FindObjectsOfType<WindowDragHandle>().First(h => h.gameObject.activeInHierarchy);
+            WindowResizeHandle resize = UnityEngine.Object.FindObjectsOfType<WindowResizeHandle>().First(h => h.gameObject.activeInHierarchy);
+            Vector2 at = move.TargetWindow.anchoredPosition, size = resize.TargetWindow.sizeDelta;
+            GameInput.Drag(move, -120f, 40f);
+            Assert.Equal(at + new Vector2(-120f, 40f), move.TargetWindow.anchoredPosition);
+            GameInput.Drag(resize, 60f, 80f);
+            Assert.Equal(size.x + 60f, resize.TargetWindow.sizeDelta.x);
 
-        int saves = game.Plugin.Config.SaveCount;
-        game.Type("Seed:", "4242");
-        Assert.Equal(4242, Settings(game).Seed);
-        game.Type("Seed:", "abc");
-        Assert.Equal(Math.Abs("abc".GetHashCode()), Settings(game).Seed);
-        game.Click("🎲 Random");
-        Assert.NotEqual(Math.Abs("abc".GetHashCode()), Settings(game).Seed);
-        game.Frames(2);
-        Assert.Equal(Settings(game).Seed.ToString(), game.Find<TMP_InputField>("Seed:").text);
+            game.Type("Seed:", "4242");
+            Assert.Equal(4242, Settings(game).Seed);
+            game.Type("Seed:", "abc");
+            Assert.Equal(Math.Abs("abc".GetHashCode()), Settings(game).Seed);
+            game.Click("🎲 Random");
+            Assert.NotEqual(Math.Abs("abc".GetHashCode()), Settings(game).Seed);
+            game.Frames(2);
+            Assert.Equal(Settings(game).Seed.ToString(), game.Find<TMP_InputField>("Seed:").text);
 
-        game.Click("Mountains");
-        Assert.Equal(ReliefProfile.MountainRidges, Settings(game).Profile);
-        game.Click("🌊Water");
-        game.Click("Great Lake");
-        Assert.Equal(AutoWaterPreset.GreatLake, Settings(game).WaterPreset);
-        game.Click("🛣Roads");
-        game.Click("Crossroads");
-        Assert.Equal(AutoRoadLayout.Crossroads, Settings(game).AutoRoadLayout);
-        game.Click("🌲Props");
-        game.Click("None");
-        Assert.False(Settings(game).EnableProps);
-        game.Frames(3);
-        Assert.Equal(0, game.Panel.CurrentResult.TotalPropCount);
-        Assert.True(game.Plugin.Config.SaveCount > saves);
+            game.Click("Mountains");
+            Assert.Equal(ReliefProfile.MountainRidges, Settings(game).Profile);
+            game.Click("🌊Water");
+            game.Click("Great Lake");
+            Assert.Equal(AutoWaterPreset.GreatLake, Settings(game).WaterPreset);
+            game.Click("🛣Roads");
+            game.Click("Crossroads");
+            Assert.Equal(AutoRoadLayout.Crossroads, Settings(game).AutoRoadLayout);
+            game.Click("🌲Props");
+            game.Click("None");
+            Assert.False(Settings(game).EnableProps);
+            game.Frames(3);
+            Assert.Equal(0, game.Panel.CurrentResult.TotalPropCount);
+            game.Click("⛰Relief");
+            game.Click("128×128");
+            game.Click("📐Layers");
+            game.Click("📐 Custom X/Y/Z");
+            game.Type("Coord_X", "12,5");
+            game.Click("Clear previous terrain");
+            seed = Settings(game).Seed;
+        }
+
+        using var again = new Game(keepSettings: true);
+        again.SelectTab();
+        Assert.Equal(seed.ToString(), again.Find<TMP_InputField>("Seed:").text);
+        Assert.Contains("Grid: <b>64×64</b>", again.Text("Grid:"));
+        Assert.Equal(ReliefProfile.MountainRidges, Settings(again).Profile);
+        again.Click("📐Layers");
+        Assert.Equal("12.5", again.Find<TMP_InputField>("Coord_X").text);
+        Assert.Contains("Keep previous terrain", again.Text("previous terrain"));
     }
 
     [Fact]
-    public void Language_ToggleRebuildsTheTextsAndSavesTheChoice()
+    public void SavedSettings_OutOfRangeValuesComeBackClamped()
     {
-        using var game = new Game();
+        File.WriteAllText(Game.SettingsFile, "{\"GridWidth2x2\": 9999, \"WaterPreset\": 99}");
+        using var game = new Game(keepSettings: true);
         game.SelectTab();
-        ConfigEntry<UiLanguage> language = game.Plugin.Config.Bind("UI", "Language", UiLanguage.English);
+        Assert.Equal(TerrainGenSettings.MaxGridSize2x2, Settings(game).GridWidth2x2);
+        Assert.Equal(AutoWaterPreset.RiverAndTributaries, Settings(game).WaterPreset);
+    }
 
-        game.Click("🌐");
-        Assert.Contains("Зерно (Seed):", game.Text("Seed"));
-        Assert.Contains("ГЕНЕРИРОВАТЬ", game.Text("⚡"), StringComparison.OrdinalIgnoreCase);
-        Assert.Equal(UiLanguage.Russian, language.Value);
-        game.Click("🌐");
-        Assert.DoesNotContain("Зерно", game.Text("Seed"));
-        Assert.Equal(UiLanguage.English, language.Value);
+    [Fact]
+    public void Language_ToggleRebuildsTheTextsAndIsKeptAfterARestart()
+    {
+        using (var game = new Game())
+        {
+            game.SelectTab();
+            game.Click("🌐");
+            Assert.Contains("Зерно (Seed):", game.Text("Seed"));
+            Assert.Contains("ГЕНЕРИРОВАТЬ", game.Text("⚡"), StringComparison.OrdinalIgnoreCase);
+        }
+
+        using var again = new Game(keepSettings: true);
+        again.SelectTab();
+        Assert.Contains("Зерно (Seed):", again.Text("Seed"));
+        again.Click("🌐");
+        Assert.DoesNotContain("Зерно", again.Text("Seed"));
     }
 
     [Fact]

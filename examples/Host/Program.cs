@@ -6,7 +6,7 @@
  *   click <label> | slider <label> = <value> | toggle <label> | input <label> = <text>
  *   key [ctrl+][shift+]<KeyCode> | map press|drag|release <gx> <gz> [right] | map scroll <gx> <gz> <dy> | drag move|resize <dx> <dy>
  *   gm on|off | camera <x> <z> | north <degrees>
- *   print status|board|clipboard|hand|login|text <substring>
+ *   print status|board|clipboard|hand|login|text <substring>|field <label>
  */
 using System;
 using System.Linq;
@@ -174,6 +174,9 @@ internal static class Program
             case "buttons":
                 foreach (Selectable b in UnityEngine.Object.FindObjectsOfType<Selectable>().Where(b => b.gameObject.activeInHierarchy))
                     Console.WriteLine($"{b.GetType().Name}: {b.GetComponentInChildren<TMP_Text>()?.text}");
+                break;
+            case "field":
+                Console.WriteLine($"field {parts[1]} {GameInput.Find<TMP_InputField>(parts[1]).text}");
                 break;
             case "text":
                 foreach (TMP_Text t in UnityEngine.Object.FindObjectsOfType<TMP_Text>().Where(t => t.gameObject.activeInHierarchy && t.text.Contains(parts[1], StringComparison.OrdinalIgnoreCase)))

@@ -1,15 +1,18 @@
 /*
- * The BepInEx plug-in that starts the terrain generator. Awake reads the dock side and language
- * from the BepInEx config, makes the settings, paint overlay and tab icon, builds the
- * FloatingWindowHost and sets the injection flag. Update runs queued main-thread work, keeps the
- * tab mounted while a board's GUIManager exists, routes Escape to the host and pastes pending
- * chunks through TaleSpireTerrainBridge.Tick. OnDestroy shuts the host, the bridge and the flag
- * helper down.
+ * The BepInEx plug-in that starts the terrain generator. Awake reads the dock side from the
+ * BepInEx config and the settings (language included) from their JSON file in the config folder,
+ * makes the paint overlay and tab icon, builds the FloatingWindowHost and sets the injection flag.
+ * SaveSettings writes the whole settings object back to that file. Update runs queued main-thread
+ * work, keeps the tab mounted while a board's GUIManager exists, routes Escape to the host and
+ * pastes pending chunks through TaleSpireTerrainBridge.Tick. OnDestroy shuts the host, the
+ * bridge and the flag helper down.
  */
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using BepInEx;
 using BepInEx.Configuration;
+using Newtonsoft.Json;
 using TSTerrainGenerator.Core;
 using UnityEngine;
 
@@ -21,9 +24,10 @@ namespace TSTerrainGenerator.TaleSpire
         private static readonly ConcurrentQueue<Action> MainThreadQueue = new ConcurrentQueue<Action>();
 
         private ConfigEntry<DockSide> _dockSide;
-        private ConfigEntry<UiLanguage> _language;
         private TerrainGenSettings _settings;
         private FloatingWindowHost _host;
+
+        private string SettingsPath => Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".json");
 
         /// <summary>Runs the action on the next Update, on the main thread.</summary>
         public static void EnqueueMainThread(Action action)
@@ -35,8 +39,9 @@ namespace TSTerrainGenerator.TaleSpire
         private void Awake()
         {
             _dockSide = Config.Bind("UI", "DockSide", DockSide.Right, "Border container that holds the Terrain Generator tab.");
-            _language = Config.Bind("UI", "Language", UiLanguage.English, "Interface language.");
-            _settings = new TerrainGenSettings { Language = _language.Value };
+            _settings = new TerrainGenSettings();
+            if (File.Exists(SettingsPath))
+                JsonConvert.PopulateObject(File.ReadAllText(SettingsPath), _settings);
             _settings.ClampAndValidate();
             Loc.Current = _settings.Language;
             var overlay = new TerrainPaintOverlay(_settings.GridWidth2x2, _settings.GridDepth2x2);
@@ -48,8 +53,7 @@ namespace TSTerrainGenerator.TaleSpire
 
         private void SaveSettings()
         {
-            _language.Value = _settings.Language;
-            Config.Save();
+            File.WriteAllText(SettingsPath, JsonConvert.SerializeObject(_settings, Formatting.Indented));
         }
 
         private void ToggleLanguage()
