@@ -26,8 +26,7 @@ namespace TSTerrainGenerator.TaleSpire
         private ConfigEntry<DockSide> _dockSide;
         private TerrainGenSettings _settings;
         private FloatingWindowHost _host;
-
-        private string SettingsPath => Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".json");
+        private string _settingsPath;
 
         /// <summary>Runs the action on the next Update, on the main thread.</summary>
         public static void EnqueueMainThread(Action action)
@@ -39,9 +38,10 @@ namespace TSTerrainGenerator.TaleSpire
         private void Awake()
         {
             _dockSide = Config.Bind("UI", "DockSide", DockSide.Right, "Border container that holds the Terrain Generator tab.");
+            _settingsPath = Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".json");
             _settings = new TerrainGenSettings();
-            if (File.Exists(SettingsPath))
-                JsonConvert.PopulateObject(File.ReadAllText(SettingsPath), _settings);
+            if (File.Exists(_settingsPath))
+                JsonConvert.PopulateObject(File.ReadAllText(_settingsPath), _settings);
             _settings.ClampAndValidate();
             Loc.Current = _settings.Language;
             var overlay = new TerrainPaintOverlay(_settings.GridWidth2x2, _settings.GridDepth2x2);
@@ -53,7 +53,7 @@ namespace TSTerrainGenerator.TaleSpire
 
         private void SaveSettings()
         {
-            File.WriteAllText(SettingsPath, JsonConvert.SerializeObject(_settings, Formatting.Indented));
+            File.WriteAllText(_settingsPath, JsonConvert.SerializeObject(_settings, Formatting.Indented));
         }
 
         private void ToggleLanguage()
