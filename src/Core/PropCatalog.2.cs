@@ -1613,8 +1613,13 @@ public static class PropCatalog
         BuildRoadsideVergePools();
         foreach (KeyValuePair<(BiomeId Biome, PropCategory Category), PropDef[]> kv in RoadsideVergePools)
             Add(kv.Value);
-        // The bridge pieces and the stacking pine parts appear in no pool, so they are added
+        // The road, bridge and stacking pine pieces appear in no table, so they are added
         // directly.
+        Add(RoadCutModeratePool);
+        Add(RoadCutDeepPool);
+        Add(RoadCutAridPool);
+        Add(RoadEmbankmentPool);
+        Add(RoadEmbankmentStoneOnlyPool);
         Add(AllBridgeStructuralProps);
         Add(AllStackablePineParts);
         AllUniqueProps = unique.ToArray();

@@ -763,8 +763,8 @@ namespace TSTerrainGenerator.Core
             var unique = new System.Collections.Generic.List<PropDef>(128);
             // The scan order decides which PropDef survives when several share a Guid. Biome pools
             // come first, each row in index order with its AllBiome cell, followed by water,
-            // shoreline, water-kind, underwater and verge tables, then the bridge and stacked-pine
-            // lists.
+            // shoreline, water-kind, underwater and verge tables, then the road, bridge and
+            // stacked-pine lists.
             AddTable(BiomePoolsArray);
             // Walks all five category slots; AllBiome and Grass hold the same array, so the second
             // visit adds nothing.
@@ -779,6 +779,11 @@ namespace TSTerrainGenerator.Core
             // reads them.
             BuildRoadsideVergePools();
             AddTable(RoadsideVergePoolsArray);
+            AddProps(RoadCutModeratePool);
+            AddProps(RoadCutDeepPool);
+            AddProps(RoadCutAridPool);
+            AddProps(RoadEmbankmentPool);
+            AddProps(RoadEmbankmentStoneOnlyPool);
             AddProps(AllBridgeStructuralProps);
             // Scanned last, which is why the stacked pine stump and top come after PineStump and
             // TreePineGreen, which share their GUID strings.
