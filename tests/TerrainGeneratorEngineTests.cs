@@ -24,6 +24,8 @@ public class TerrainGeneratorEngineTests
         Assert.True(a.MaxElevationStep > a.MinElevationStep);
         Assert.All(a.PlacedTiles, t => Assert.False(string.IsNullOrEmpty(t.TileGuid)));
         Assert.Equal(a.SurfaceCellCount, a.BiomeCellCounts.Values.Sum());
+        Assert.Contains(a.Props, p => a.Cells[p.GridX, p.GridZ].IsWater);
+        Assert.All(a.Props, p => Assert.True(a.CellPropCount[p.GridX, p.GridZ] > 0));
     }
 
     [Fact]

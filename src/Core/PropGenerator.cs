@@ -320,6 +320,13 @@ public static class PropGenerator
                         {
                             TryPlaceUnderwaterBedProp(result, ref cell, cx, cz, w, d, settings.Seed, underwaterNoise,
                                 placedX, placedZ, placedRadius, ref placedCount, uniquePropGuids);
+                            if (placedCount > 0)
+                            {
+                                previewedMask = UpdateDominantPreviewCategory(previewedMask,
+                                    result.Props[result.Props.Count - 1].Category);
+                                result.CellPropCount[cx, cz] = (byte)placedCount;
+                                result.CellPropPreviewCategory[cx, cz] = previewedMask;
+                            }
                         }
                         continue;
                     }
