@@ -239,8 +239,10 @@ public class PluginJobsTests
         game.Click("📋 Slab");
         string code = GUIUtility.systemCopyBuffer;
         Assert.StartsWith("```", code);
-        SlabData slab = SlabData.Parse(Convert.FromBase64String(code.Trim('`')));
+        byte[] gzip = Convert.FromBase64String(code.Trim('`'));
+        SlabData slab = SlabData.Parse(gzip);
         Assert.Equal(game.Panel.CurrentResult.TotalPlaceableCount, slab.Positions.Count);
+        Assert.Contains($", {gzip.Length / 1024f:0.0} KB)", game.Status);
     }
 
     [Fact]

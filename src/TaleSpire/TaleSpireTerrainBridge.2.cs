@@ -919,7 +919,7 @@ namespace TSTerrainGenerator.TaleSpire
                 BuiltSlabV2Payload payload = SlabV2Builder.BuildSingleSlab(terrain.PlacedTiles, terrain.Props);
                 if (payload.CompressedGZipBytes.Length > 30720)
                 {
-                    statusMessage = Core.Loc.Tr($"Slab ({payload.CompressedGZipBytes.Length / 1024f:0.1} KB > 30 KB) is too large for cursor. Click \"⚡ Generate on Board\".", $"Слэб ({payload.CompressedGZipBytes.Length / 1024f:0.1} КБ > 30 КБ) велик для курсора. Нажмите «⚡ Сгенерировать на стол».");
+                    statusMessage = Core.Loc.Tr($"Slab ({payload.CompressedGZipBytes.Length / 1024f:0.0} KB > 30 KB) is too large for cursor. Click \"⚡ Generate on Board\".", $"Слэб ({payload.CompressedGZipBytes.Length / 1024f:0.0} КБ > 30 КБ) велик для курсора. Нажмите «⚡ Сгенерировать на стол».");
                     return false;
                 }
 
@@ -979,12 +979,12 @@ namespace TSTerrainGenerator.TaleSpire
                 
                 if (payload.CompressedGZipBytes.Length > 30720)
                 {
-                    statusMessage = Core.Loc.Tr($"Slab code copied ({payload.CompressedGZipBytes.Length / 1024f:0.1} KB > 30 KB TaleSpire clipboard limit).", $"Код скопирован ({payload.CompressedGZipBytes.Length / 1024f:0.1} КБ > 30 КБ лимита буфера TaleSpire).");
+                    statusMessage = Core.Loc.Tr($"Slab code copied ({payload.CompressedGZipBytes.Length / 1024f:0.0} KB > 30 KB TaleSpire clipboard limit).", $"Код скопирован ({payload.CompressedGZipBytes.Length / 1024f:0.0} КБ > 30 КБ лимита буфера TaleSpire).");
                 }
                 else
                 {
                     string propsInfo = terrain.TotalPropCount > 0 ? Core.Loc.Tr($" + {terrain.TotalPropCount} props", $" + {terrain.TotalPropCount} дет.") : string.Empty;
-                    statusMessage = Core.Loc.Tr($"Slab code copied ({terrain.TotalPlacedTileCount} tiles{propsInfo}, {payload.CompressedGZipBytes.Length / 1024f:0.1} KB). Paste with Ctrl+V.", $"Код Slab скопирован ({terrain.TotalPlacedTileCount} тайл.{propsInfo}, {payload.CompressedGZipBytes.Length / 1024f:0.1} КБ). Вставьте через Ctrl+V.");
+                    statusMessage = Core.Loc.Tr($"Slab code copied ({terrain.TotalPlacedTileCount} tiles{propsInfo}, {payload.CompressedGZipBytes.Length / 1024f:0.0} KB). Paste with Ctrl+V.", $"Код Slab скопирован ({terrain.TotalPlacedTileCount} тайл.{propsInfo}, {payload.CompressedGZipBytes.Length / 1024f:0.0} КБ). Вставьте через Ctrl+V.");
                 }
                 logger?.LogInfo(statusMessage);
                 return true;

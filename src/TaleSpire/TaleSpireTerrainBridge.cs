@@ -1116,8 +1116,8 @@ namespace TSTerrainGenerator.TaleSpire
                 if (singleSlab.CompressedGZipBytes.Length > 30720) // 30 KB limit (safety margin under 32 KB net limit)
                 {
                     statusMessage = Loc.Tr(
-                        $"Slab ({(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.1} KB > 30 KB) is too large for cursor. Click \"⚡ Generate on Board\".",
-                        $"Слэб ({(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.1} КБ > 30 КБ) велик для курсора. Нажмите «⚡ Сгенерировать на стол».");
+                        $"Slab ({(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.0} KB > 30 KB) is too large for cursor. Click \"⚡ Generate on Board\".",
+                        $"Слэб ({(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.0} КБ > 30 КБ) велик для курсора. Нажмите «⚡ Сгенерировать на стол».");
                     return false;
                 }
 
@@ -1196,8 +1196,8 @@ namespace TSTerrainGenerator.TaleSpire
                 if (singleSlab.CompressedGZipBytes.Length > 30720) // 30 KB limit (TaleSpire clipboard buffer limit)
                 {
                     statusMessage = Loc.Tr(
-                        $"Slab code copied ({(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.1} KB > 30 KB TaleSpire clipboard limit).",
-                        $"Код скопирован ({(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.1} КБ > 30 КБ лимита буфера TaleSpire).");
+                        $"Slab code copied ({(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.0} KB > 30 KB TaleSpire clipboard limit).",
+                        $"Код скопирован ({(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.0} КБ > 30 КБ лимита буфера TaleSpire).");
                 }
                 else
                 {
@@ -1205,8 +1205,8 @@ namespace TSTerrainGenerator.TaleSpire
                         ? Loc.Tr($" + {terrain.TotalPropCount} props", $" + {terrain.TotalPropCount} дет.")
                         : string.Empty;
                     statusMessage = Loc.Tr(
-                        $"Slab code copied ({terrain.TotalPlacedTileCount} tiles{propHint}, {(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.1} KB). Paste with Ctrl+V.",
-                        $"Код Slab скопирован ({terrain.TotalPlacedTileCount} тайл.{propHint}, {(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.1} КБ). Вставьте через Ctrl+V.");
+                        $"Slab code copied ({terrain.TotalPlacedTileCount} tiles{propHint}, {(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.0} KB). Paste with Ctrl+V.",
+                        $"Код Slab скопирован ({terrain.TotalPlacedTileCount} тайл.{propHint}, {(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.0} КБ). Вставьте через Ctrl+V.");
                 }
 
                 logger?.LogInfo(statusMessage);
