@@ -424,14 +424,14 @@ public sealed class TerrainGeneratorPanelView : MonoBehaviour
         if (ok)
         {
             int live = TaleSpireTerrainBridge.EstimatedLiveAssets;
-            if (live >= 850000)
+            if (live >= TaleSpireTerrainBridge.HardLiveAssetSafetyLimit)
             {
                 SetStatus(
                     Loc.Tr($"{message} ⚠ ~{live:N0} obj. on board — clear old terrain!",
                         $"{message} ⚠ На доске ~{live:N0} об. — очистите старый ландшафт!"),
                     new Color(1f, 0.44f, 0.36f, 1f));
             }
-            else if (live >= 420000)
+            else if (live >= TaleSpireTerrainBridge.SoftLiveAssetWarningThreshold)
             {
                 SetStatus(
                     Loc.Tr($"{message} ⚠ ~{live:N0} obj. on board — clearing recommended.",
@@ -447,7 +447,7 @@ public sealed class TerrainGeneratorPanelView : MonoBehaviour
         {
             // On failure the message is shown unchanged. Only its colour depends on the
             // live-object estimate, red at 850,000 or more and amber otherwise.
-            Color c = TaleSpireTerrainBridge.EstimatedLiveAssets >= 850000
+            Color c = TaleSpireTerrainBridge.EstimatedLiveAssets >= TaleSpireTerrainBridge.HardLiveAssetSafetyLimit
                 ? new Color(1f, 0.44f, 0.36f, 1f)
                 : UiTheme.Amber;
             SetStatus(message, c);
@@ -489,9 +489,9 @@ public sealed class TerrainGeneratorPanelView : MonoBehaviour
             // After a build completes with 420,000 or more objects, the status shows a clearing
             // hint: amber below 850,000 and red from 850,000 up. Smaller boards leave the status
             // untouched.
-            if (finishedBuild && live >= 420000)
+            if (finishedBuild && live >= TaleSpireTerrainBridge.SoftLiveAssetWarningThreshold)
             {
-                Color c = live >= 850000
+                Color c = live >= TaleSpireTerrainBridge.HardLiveAssetSafetyLimit
                     ? new Color(1f, 0.44f, 0.36f, 1f)
                     : UiTheme.Amber;
                 SetStatus(
@@ -2331,15 +2331,13 @@ public sealed class TerrainGeneratorPanelView : MonoBehaviour
         }
 
         int live = TaleSpireTerrainBridge.EstimatedLiveAssets;
-        int warningThreshold = 420000;
-        int dangerThreshold = 850000;
-        if (live >= dangerThreshold)
+        if (live >= TaleSpireTerrainBridge.HardLiveAssetSafetyLimit)
         {
             _liveAssetBudgetLabel.font = UiTheme.BoldFont;
             _liveAssetBudgetLabel.color = new Color(1f, 0.44f, 0.36f, 1f);
-            _liveAssetBudgetLabel.text = Loc.Tr($"⚠ LIMIT (~{live:N0} / {dangerThreshold:N0} obj.) — clear old terrain (🗑 Clear)!", $"⚠ ЛИМИТ (~{live:N0} / {dangerThreshold:N0} об.) — очистите старый ландшафт (🗑 Сброс)!");
+            _liveAssetBudgetLabel.text = Loc.Tr($"⚠ LIMIT (~{live:N0} / {TaleSpireTerrainBridge.HardLiveAssetSafetyLimit:N0} obj.) — clear old terrain (🗑 Clear)!", $"⚠ ЛИМИТ (~{live:N0} / {TaleSpireTerrainBridge.HardLiveAssetSafetyLimit:N0} об.) — очистите старый ландшафт (🗑 Сброс)!");
         }
-        else if (live >= warningThreshold)
+        else if (live >= TaleSpireTerrainBridge.SoftLiveAssetWarningThreshold)
         {
             _liveAssetBudgetLabel.font = UiTheme.BoldFont;
             _liveAssetBudgetLabel.color = UiTheme.Amber;
@@ -2611,8 +2609,8 @@ public sealed class TerrainGeneratorPanelView : MonoBehaviour
         }
 
         int live = TaleSpireTerrainBridge.EstimatedLiveAssets;
-        if (live >= 850000) SetStatus(Loc.Tr($"⚠ ~{live:N0} obj. on board — clear old terrain (🗑 Clear) before generating!", $"⚠ На доске ~{live:N0} об. — очистите старый ландшафт (🗑 Сброс) перед новой генерацией!"), new Color(1f, 0.44f, 0.36f, 1f));
-        else if (live >= 420000) SetStatus(Loc.Tr($"⚠ ~{live:N0} obj. on board — clearing old terrain is recommended.", $"⚠ На доске ~{live:N0} об. — рекомендуется очистить старый ландшафт."), UiTheme.Amber);
+        if (live >= TaleSpireTerrainBridge.HardLiveAssetSafetyLimit) SetStatus(Loc.Tr($"⚠ ~{live:N0} obj. on board — clear old terrain (🗑 Clear) before generating!", $"⚠ На доске ~{live:N0} об. — очистите старый ландшафт (🗑 Сброс) перед новой генерацией!"), new Color(1f, 0.44f, 0.36f, 1f));
+        else if (live >= TaleSpireTerrainBridge.SoftLiveAssetWarningThreshold) SetStatus(Loc.Tr($"⚠ ~{live:N0} obj. on board — clearing old terrain is recommended.", $"⚠ На доске ~{live:N0} об. — рекомендуется очистить старый ландшафт."), UiTheme.Amber);
         else SetStatus(hint, UiTheme.TextSecondary);
     }
 
