@@ -1113,7 +1113,7 @@ namespace TSTerrainGenerator.TaleSpire
                     terrain.PlacedTiles,
                     terrain.Props);
 
-                if (singleSlab.CompressedGZipBytes.Length > 30720) // 30 KB limit (safety margin under 32 KB net limit)
+                if (singleSlab.CompressedGZipBytes.Length > SlabV2Builder.MaxCompressedSlabBytes) // 30 KB limit (safety margin under 32 KB net limit)
                 {
                     statusMessage = Loc.Tr(
                         $"Slab ({(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.0} KB > 30 KB) is too large for cursor. Click \"⚡ Generate on Board\".",
@@ -1188,12 +1188,12 @@ namespace TSTerrainGenerator.TaleSpire
                     terrain.PlacedTiles,
                     terrain.Props);
 
-                string d_nyanSlabCode = singleSlab.ToMarkdownSlabCode();
+                string slabCode = singleSlab.ToMarkdownSlabCode();
                 // The code is copied before the size check, so an oversized slab is still on the
                 // clipboard and the status only warns about the limit.
-                GUIUtility.systemCopyBuffer = d_nyanSlabCode;
+                GUIUtility.systemCopyBuffer = slabCode;
 
-                if (singleSlab.CompressedGZipBytes.Length > 30720) // 30 KB limit (TaleSpire clipboard buffer limit)
+                if (singleSlab.CompressedGZipBytes.Length > SlabV2Builder.MaxCompressedSlabBytes) // 30 KB limit (TaleSpire clipboard buffer limit)
                 {
                     statusMessage = Loc.Tr(
                         $"Slab code copied ({(singleSlab.CompressedGZipBytes.Length / 1024.0f):0.0} KB > 30 KB TaleSpire clipboard limit).",
