@@ -280,9 +280,9 @@ public static class PropGenerator
                                     float pondWeight = PerlinNoise2D.SmoothStep(0.36f, 0.84f, clusterFeature) * 1.5f;
                                     float expected = settings.GrassPerCell * globalDensity * waterBioMult * pondWeight;
                                     // The expected value is used directly as a probability and
-                                    // capped at 0.85 (the constant's value), so even dense
-                                    // settings leave some water cells bare.
-                                    lakeProb = Math.Min(WideRockFootprintThreshold, expected);
+                                    // capped at 0.85, so even dense settings leave some water
+                                    // cells bare.
+                                    lakeProb = Math.Min(0.85f, expected);
                                 }
 
                                 // Salt 211 keeps this roll apart from the other hashes of the same
@@ -346,7 +346,7 @@ public static class PropGenerator
                     // A linear mapping: 0.25 plus 1.55 times the feature. For example, a feature
                     // of 0.5 gives 1.025. The debris weight below works the same way (0.20 +
                     // 0.5*1.65 = 1.025).
-                    float grassMaskWeight = WideRockMaxJitter + grassForestFeature * 1.55f;
+                    float grassMaskWeight = 0.25f + grassForestFeature * 1.55f;
                     float rockForestFeature = rockNoise.SampleFbm01(cx, cz, 11f, 2, 0.5f, 2f);
                     float rockMaskWeight = PerlinNoise2D.SmoothStep(0.28f, 0.84f, rockForestFeature) * 1.95f;
                     float debrisFeature = debrisNoise.SampleFbm01(cx, cz, 10f, 2, 0.5f, 2f);
@@ -400,7 +400,7 @@ public static class PropGenerator
                             // boosted close to the water. For example, with density 1 and shore
                             // distance 2, rocks become at least 0.22*1.25 = 0.275.
                             baseGrass = cell.ShoreDistance <= 3.2f ? (baseGrass * 0.36f) : 0f;
-                            baseRocks = Math.Max(baseRocks, CellMinInset * globalDensity) * (cell.ShoreDistance <= 2.6f ? 1.25f : 0.65f);
+                            baseRocks = Math.Max(baseRocks, 0.22f * globalDensity) * (cell.ShoreDistance <= 2.6f ? 1.25f : 0.65f);
                             baseDebris = Math.Max(baseDebris, 0.30f * globalDensity) * (cell.ShoreDistance <= 3.0f ? 1.55f : 0.65f);
                         }
                         else
@@ -409,15 +409,15 @@ public static class PropGenerator
                             // and scale rocks and debris by 0.85, with a debris floor of 0.18
                             // times the global density.
                             baseGrass = cell.ShoreDistance <= 1.85f ? (baseGrass * 0.95f) : 0f;
-                            baseRocks *= WideRockFootprintThreshold;
-                            baseDebris = Math.Max(baseDebris, 0.18f * globalDensity) * WideRockFootprintThreshold;
+                            baseRocks *= 0.85f;
+                            baseDebris = Math.Max(baseDebris, 0.18f * globalDensity) * 0.85f;
                         }
                     }
                     else if (cell.NearestWaterKind == WaterBodyKind.Sea && cell.ShoreDistance <= 6.2f)
                     {
                         bool jungleOrDesertBiome = cell.ResolvedBiome == BiomeId.Jungle || cell.ResolvedBiome == BiomeId.Desert;
                         baseTree *= jungleOrDesertBiome ? 0.6f : 0.28f;
-                        baseGrass *= WideRockFootprintThreshold;
+                        baseGrass *= 0.85f;
                     }
                     else if (isWaterEdge)
                     {
@@ -455,9 +455,9 @@ public static class PropGenerator
                         // later.
                         vergeFactor = 0f;
                         baseTree = 0f;
-                        baseGrass *= LargePropMaxJitter;
+                        baseGrass *= 0.42f;
                         baseRocks = baseRocks * 0.30f;
-                        baseDebris = baseDebris * WideRockMaxJitter;
+                        baseDebris = baseDebris * 0.25f;
                     }
                     else if (hasRoadsideVerge)
                     {
@@ -491,9 +491,9 @@ public static class PropGenerator
                         // times the biome multiplier times a density of 0.55 to 2.2. For example,
                         // painted density 0.4 gives 1.21.
                         float density = 0.55f + manualDensity * 1.65f;
-                        baseTree = Math.Max(baseTree, Math.Max(WideRockMaxJitter, settings.TreesPerCell) * treeMult * density);
+                        baseTree = Math.Max(baseTree, Math.Max(0.25f, settings.TreesPerCell) * treeMult * density);
                         baseGrass = Math.Max(baseGrass, Math.Max(0.6f, settings.GrassPerCell) * grassMult * density);
-                        baseRocks = Math.Max(baseRocks, Math.Max(WideRockMaxJitter, settings.RocksPerCell) * rockMult * density);
+                        baseRocks = Math.Max(baseRocks, Math.Max(0.25f, settings.RocksPerCell) * rockMult * density);
                         baseDebris = Math.Max(baseDebris, Math.Max(0.2f, settings.DebrisPerCell) * debrisMult * density);
                     }
                     else if (manualCategoryMode >= 1 && manualCategoryMode <= 4)
@@ -502,7 +502,7 @@ public static class PropGenerator
                         // A priority mode raises only that category. Trees use 0.9 plus up to 1.25
                         // from the painted density, and the others use 0.85 plus up to 1.9. The
                         // other categories keep their computed values.
-                        float density = WideRockFootprintThreshold + manualDensity * 1.9f;
+                        float density = 0.85f + manualDensity * 1.9f;
                         switch (manualPriority)
                         {
                             case PropCategory.Trees:
@@ -883,7 +883,7 @@ public static class PropGenerator
             float baseDensity = cell.WaterKind switch
             {
                 WaterBodyKind.Stream => 0.36f,
-                WaterBodyKind.River => cell.WaterDepthSteps <= 1 ? LargePropMaxJitter : 0.36f,
+                WaterBodyKind.River => cell.WaterDepthSteps <= 1 ? 0.42f : 0.36f,
                 WaterBodyKind.Lake => cell.WaterDepthSteps <= 2 ? 0.36f : 0.24f,
                 WaterBodyKind.Sea => cell.WaterInwardDistance <= 5.5f ? 0.40f : 0.08f,
                 _ => cell.WaterInwardDistance <= 4.5f ? 0.34f : 0.09f
@@ -1548,7 +1548,7 @@ public static class PropGenerator
             switch (biome)
             {
                 case BiomeId.Grassland:
-                    trees = WideRockMaxJitter; grass = 1.20f; rocks = 0.45f; debris = 0.55f;
+                    trees = 0.25f; grass = 1.20f; rocks = 0.45f; debris = 0.55f;
                     break;
                 case BiomeId.Forest:
                     trees = 1.65f; grass = 1.35f; rocks = 0.50f; debris = 1.25f;
@@ -1575,7 +1575,7 @@ public static class PropGenerator
                     trees = 0.35f; grass = 0.45f; rocks = 1.65f; debris = 1.15f;
                     break;
                 case BiomeId.AncientRuins:
-                    trees = 0.70f; grass = WideRockFootprintThreshold; rocks = WideRockFootprintThreshold; debris = 1.85f;
+                    trees = 0.70f; grass = 0.85f; rocks = 0.85f; debris = 1.85f;
                     break;
                 case BiomeId.Aberration:
                     trees = 0.90f; grass = 1.30f; rocks = 1.35f; debris = 1.25f;
