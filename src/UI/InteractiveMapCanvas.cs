@@ -822,8 +822,8 @@ namespace TSTerrainGenerator.UI
             {
                 // Treat radius 1 as hover-only: draw a broad hover ring instead of a giant radius-1 editing reticle.
                 float diameterCells = _brushRadiusCells <= 1.05f ? 1.25f : _brushRadiusCells * 2f;
-                float diameterX = Mathf.Max(MaxZoom, diameterCells * cellW);
-                float diameterY = Mathf.Max(MaxZoom, diameterCells * cellH);
+                float diameterX = Mathf.Max(10f, diameterCells * cellW);
+                float diameterY = Mathf.Max(10f, diameterCells * cellH);
                 _brushCircleRect.anchoredPosition = anchorPos;
                 _brushCircleRect.sizeDelta = new Vector2(diameterX, diameterY);
                 if (_brushCircleImage != null)
