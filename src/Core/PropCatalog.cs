@@ -514,12 +514,12 @@ namespace TSTerrainGenerator.Core
 
         // === GENERATOR TABLES ===
         // Pools are indexed by PropCategory (PropCategory.AllBiome combines the other four pools).
-        private static readonly PropDef[,][] BiomePoolsArray = new PropDef[11, PropCategoryCount][];
+        private static readonly PropDef[,][] BiomePoolsArray = new PropDef[BiomeCatalog.BiomeCount, PropCategoryCount][];
         /// <summary>
         /// Filled by BuildRoadsideVergePools for every BiomeId value. Biomes without their own case
         /// still get a row through the default branch.
         /// </summary>
-        private static readonly PropDef[,][] RoadsideVergePoolsArray = new PropDef[11, PropCategoryCount][];
+        private static readonly PropDef[,][] RoadsideVergePoolsArray = new PropDef[BiomeCatalog.BiomeCount, PropCategoryCount][];
         /// <summary>
         /// Not keyed by biome, since GetWaterProps takes only a category. It has no initializer, so
         /// it is null until the static constructor assigns it; for a readonly static field that is
@@ -530,7 +530,7 @@ namespace TSTerrainGenerator.Core
         /// The shoreline loop fills every row, because it calls RegisterShoreline once for each
         /// BiomeId value. Unlike BiomePoolsArray, no row depends on an explicit registration.
         /// </summary>
-        private static readonly PropDef[,][] ShorelinePoolsArray = new PropDef[11, PropCategoryCount][];
+        private static readonly PropDef[,][] ShorelinePoolsArray = new PropDef[BiomeCatalog.BiomeCount, PropCategoryCount][];
         /// <summary>
         /// Sparse: only the Stream, River, Lake and Sea rows get cells, and only for some
         /// categories. Every null cell makes GetShorelinePropsForWaterKind fall back to the biome's
@@ -542,7 +542,7 @@ namespace TSTerrainGenerator.Core
         /// every category. The None column stays null because GetUnderwaterBedProps reads the River
         /// column instead.
         /// </summary>
-        private static readonly PropDef[,][] UnderwaterBedPoolsArray = new PropDef[11, WaterBodyKindCount][];
+        private static readonly PropDef[,][] UnderwaterBedPoolsArray = new PropDef[BiomeCatalog.BiomeCount, WaterBodyKindCount][];
         /// <summary>
         /// Holds the same three entries as the Sea grass cell of the water-kind table, but as a
         /// separate array instance, so editing one list leaves the other unchanged.
@@ -967,7 +967,7 @@ namespace TSTerrainGenerator.Core
             // Casting to uint folds the negative check into one comparison. A biome index of -1
             // becomes 4294967295, fails the bound test and yields EmptyProps instead of an
             // IndexOutOfRangeException.
-            if ((uint)biomeIndex < 11u && (uint)categoryIndex < PropCategoryCount)
+            if ((uint)biomeIndex < BiomeCatalog.BiomeCount && (uint)categoryIndex < PropCategoryCount)
                 return BiomePoolsArray[biomeIndex, categoryIndex] ?? EmptyProps;
             return EmptyProps;
         }
@@ -992,7 +992,7 @@ namespace TSTerrainGenerator.Core
         {
             int biomeIndex = (int)biome;
             int categoryIndex = (int)category;
-            if ((uint)biomeIndex < 11u && (uint)categoryIndex < PropCategoryCount)
+            if ((uint)biomeIndex < BiomeCatalog.BiomeCount && (uint)categoryIndex < PropCategoryCount)
                 return ShorelinePoolsArray[biomeIndex, categoryIndex] ?? EmptyProps;
             return EmptyProps;
         }
@@ -1040,7 +1040,7 @@ namespace TSTerrainGenerator.Core
             // None is read as River, so a call with no water kind gets the river bed of that biome
             // instead of the null None column.
             int kindIndex = (int)(waterKind == WaterBodyKind.None ? WaterBodyKind.River : waterKind);
-            if ((uint)biomeIndex < 11u && (uint)kindIndex < WaterBodyKindCount)
+            if ((uint)biomeIndex < BiomeCatalog.BiomeCount && (uint)kindIndex < WaterBodyKindCount)
                 return UnderwaterBedPoolsArray[biomeIndex, kindIndex] ?? EmptyProps;
             return EmptyProps;
         }
@@ -1187,7 +1187,7 @@ namespace TSTerrainGenerator.Core
         {
             int biomeIndex = (int)biome;
             int categoryIndex = (int)category;
-            if ((uint)biomeIndex < 11u && (uint)categoryIndex < PropCategoryCount)
+            if ((uint)biomeIndex < BiomeCatalog.BiomeCount && (uint)categoryIndex < PropCategoryCount)
                 return RoadsideVergePoolsArray[biomeIndex, categoryIndex] ?? EmptyProps;
             return EmptyProps;
         }
