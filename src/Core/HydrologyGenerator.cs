@@ -1152,7 +1152,7 @@ namespace TSTerrainGenerator.Core
             var rawWaterMask = new bool[w, d];
             int seedX = w / 2;
             int seedZ = d / 2;
-            float bestSeedSerenity = float.MaxValue;
+            float bestSeedScore = float.MaxValue;
 
             for (int z = 0; z < d; z++)
             {
@@ -1226,10 +1226,10 @@ namespace TSTerrainGenerator.Core
                         rawWaterMask[x, z] = true;
                         // The seed is the water cell closest to the edge and to coastTarget, with
                         // along-edge offset weighted 6, so extraction starts inside the main body.
-                        float seaSerenity = edgeInlandDepth + Math.Abs(along01 - coastTarget) * 6f;
-                        if (seaSerenity < bestSeedSerenity)
+                        float seedScore = edgeInlandDepth + Math.Abs(along01 - coastTarget) * 6f;
+                        if (seedScore < bestSeedScore)
                         {
-                            bestSeedSerenity = seaSerenity;
+                            bestSeedScore = seedScore;
                             seedX = x;
                             seedZ = z;
                         }
