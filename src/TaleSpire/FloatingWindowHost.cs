@@ -405,18 +405,18 @@ namespace TSTerrainGenerator.TaleSpire
                         dockRt.offsetMax = Vector2.zero;
                         dockRt.localScale = Vector3.one;
 
-                        var dockCelUIContent = _dockTriggerRoot.AddComponent<UIContainerContent>();
-                        _dockContent = dockCelUIContent;
+                        var dockUiContent = _dockTriggerRoot.AddComponent<UIContainerContent>();
+                        _dockContent = dockUiContent;
                         // The tab is shown to the GM only, and only while on a board.
-                        dockCelUIContent.GMVisable = true;
-                        dockCelUIContent.PlayerVisable = false;
-                        dockCelUIContent.SpectatorVisable = false;
-                        dockCelUIContent.AllowedOutsideOfBoards = false;
+                        dockUiContent.GMVisable = true;
+                        dockUiContent.PlayerVisable = false;
+                        dockUiContent.SpectatorVisable = false;
+                        dockUiContent.AllowedOutsideOfBoards = false;
 
                         // The icon and display name live in private fields, so they are written
                         // through reflection.
-                        ContentIconField?.SetValue(dockCelUIContent, _tabIcon);
-                        ContentNameField?.SetValue(dockCelUIContent, Loc.Tr("Terrain Generator", "Генератор Ландшафта"));
+                        ContentIconField?.SetValue(dockUiContent, _tabIcon);
+                        ContentNameField?.SetValue(dockUiContent, Loc.Tr("Terrain Generator", "Генератор Ландшафта"));
 
                         // When the container opens this content, the relay runs Toggle instead.
                         _dockTriggerRoot.AddComponent<DockTriggerRelay>().Initialize(containerRef, () => Toggle());
