@@ -1,8 +1,8 @@
 /*
  * Stand-in for BepInEx, the plug-in loader: BaseUnityPlugin with its Logger, Config and Info,
  * the [BepInPlugin] attribute, ManualLogSource writing to the console, a ConfigFile that keeps
- * entries in memory, Paths.ConfigPath (a folder beside the running program), and Chainloader.Load, which starts a plug-in class on its own GameObject as
- * the loader does.
+ * entries in memory, Paths.ConfigPath (a folder beside the running program), and
+ * Chainloader.Load, which starts a plug-in class on its own GameObject as the loader does.
  */
 using System;
 using System.Collections.Generic;
